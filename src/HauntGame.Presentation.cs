@@ -18,7 +18,7 @@ namespace Hauntfall
             {
                 var target = AimedHouse;
                 if (target == null) return "";
-                if (target.Kind == HouseUse.Standard)
+                if (target.Kind == HouseUse.Switch)
                     return "E / " + ((Electrical.rooms & (1 << target.Id)) != 0 ? "Switch off" : "Switch on") + " room lights" + (HousePower ? "" : " · No mains power");
                 if (target.Kind == HouseUse.Candle) return "E / " + (FlameLit(target.Id) ? (GhostRole ? "Blow out flame [3 energy]" : "Extinguish flame") : (GhostRole ? "Wick extinguished" : "Relight flame"));
                 if (target.Kind == HouseUse.Fuse) return GhostRole ? "SPARE PORCELAIN FUSE" : "E / Pocket spare fuse";

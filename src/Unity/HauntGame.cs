@@ -147,7 +147,7 @@ public sealed partial class HauntGame : MonoBehaviour {
     }
     static Vector3 Flat(Vector3 p){p.y=House.FloorHeight(p.y);return p;}
     static Vector3 Horizontal(Vector3 p){p.y=0;return p;}
-    Evidence CompulsionEvidence => Ghost.Profile.Kind==GhostKind.Wisp?Evidence.EMF:Ghost.Profile.Kind==GhostKind.Revenant?Evidence.Writing:Evidence.SpiritVoice;
+    Evidence CompulsionEvidence => Ghost.Profile.Kind==GhostKind.Wraith?Evidence.EMF:Ghost.Profile.Kind==GhostKind.Revenant?Evidence.Writing:Evidence.SpiritVoice;
     Tool CompulsionTool => CompulsionEvidence==Evidence.EMF?Tool.EMFMeter:CompulsionEvidence==Evidence.Writing?Tool.Journal:Tool.SpiritBox;
     bool HasCompulsionDevice()=>Devices.ContainsKey(CompulsionTool);
     public string CompulsionStatus=> Ghost.Safe ? "Safe period / no compulsory interactions" : HasCompulsionDevice() ?Ghost.Profile.Compulsion+" / "+Mathf.CeilToInt(Ghost.CompulsionLeft)+"s":"Waiting for investigators to deploy a device";

@@ -61,15 +61,15 @@ namespace Hauntfall
             Position(new Vector3(-5, .08f, -16));
             Need(g.Equipment.Count == 24 && g.LocalEquipmentMask == 0,
                 "Round starts with finite camp stock and empty hands");
-            var emf = g.Equipment.Find(i => i.tool == Tool.EMFMeter);
+            var emf = g.Equipment.Find(i => i.tool == (int)Tool.EMFMeter);
             Need(Take(emf) && emf.holder == g.LocalActor.PeerId, "Aimed physical pickup transfers ownership");
             Need(!g.PickupEquipment(g.LocalActor, emf.id, Vector3.forward),
                 "A claimed item cannot be picked up twice");
-            var same = g.Equipment.Find(i => i.tool == Tool.EMFMeter && i.holder < 0);
+            var same = g.Equipment.Find(i => i.tool == (int)Tool.EMFMeter && i.holder < 0);
             Need(!Take(same), "Duplicate tool types cannot occupy inventory slots");
-            Need(Take(g.Equipment.Find(i => i.tool == Tool.Thermometer)) && Take(g.Equipment.Find(i => i.tool == Tool.MotionDetector)),
+            Need(Take(g.Equipment.Find(i => i.tool == (int)Tool.Thermometer)) && Take(g.Equipment.Find(i => i.tool == (int)Tool.Journal)),
                 "Three distinct tools fit in carried inventory");
-            var fourth = g.Equipment.Find(i => i.tool == Tool.Spirit);
+            var fourth = g.Equipment.Find(i => i.tool == (int)Tool.SpiritBox);
             Need(!Take(fourth) && HauntGame.CarriedCount(g.LocalEquipmentMask) == 3,
                 "Fourth pickup is rejected without consuming the item");
 
@@ -80,7 +80,7 @@ namespace Hauntfall
             g.ClearEquipmentCooldownForDevelopment(g.LocalActor.PeerId);
             Need(g.PlaceEquipment(g.LocalActor, Tool.Thermometer, Vector3.forward, false),
                 "Q-style drop releases a carried tool");
-            WorldEquipment dropped = g.Equipment.Find(i => i.tool == Tool.Thermometer && i.holder < 0 && i.position.z > -19);
+            WorldEquipment dropped = g.Equipment.Find(i => i.tool == (int)Tool.Thermometer && i.holder < 0 && i.position.z > -19);
             float height = dropped.position.y;
             yield return new WaitForSeconds(.8f);
             g.TickEquipment();

@@ -17,7 +17,7 @@ namespace Hauntfall {
    bool cold=House.Inside(PlayerPosition) && House.RoomAt(PlayerPosition)==HauntRoom;
    float distance=Vector3.Distance(Flat(PlayerPosition),Flat(GhostPosition));
    bool active=!Ghost.Safe && (SignalTime>0 || Ghost.Visible);
-   Evidence shown=Tool==Tool.EMFMeter?Evidence.EMF:Tool==Tool.Thermometer?Evidence.Freezing:Tool==Tool.SpiritBox?Evidence.SpiritBox:Evidence.Writing;
+   Evidence shown=Tool==Tool.EMFMeter?Evidence.EMF:Tool==Tool.Thermometer?Evidence.Freezing:Tool==Tool.SpiritBox?Evidence.SpiritVoice:Evidence.Writing;
    bool profile=Ghost.Profile.Has(shown);
    bool placed=Devices.TryGetValue(Tool,out Vector3 place) && Vector3.Distance(Flat(PlayerPosition),place)<3;
    bool true_=House.Inside(PlayerPosition) && !Ghost.Safe && profile && (shown==Evidence.Writing ? placed && House.RoomAt(place)==HauntRoom && active : shown==Evidence.Freezing ? cold : (placed||Tool==Tool.EMFMeter)&&distance<5 && active);

@@ -37,7 +37,7 @@ namespace Hauntfall
                     HouseholdDressing.Part(root, "Worn field-console housing", position + Vector3.up * .9f, new Vector3(.62f, .18f, .38f), apparatus);
                     GameObject lamp = House.Box("Instrument status lamp", position + new Vector3(.2f, 1f, .025f), new Vector3(.06f, .025f, .08f), House.Mat("Objective indicator " + i, new Color(.6f, .3f, .06f), .6f), false);
                     lamp.transform.SetParent(root, true); lamps[i] = lamp.GetComponent<Renderer>();
-                    GameObject equipment = EquipmentModel.Create(i == 0 ? Tool.Relay : Tool.Emf);
+                    GameObject equipment = EquipmentModel.Create(i == 0 ? Tool.SpiritBox : Tool.EMFMeter);
                     equipment.transform.position = position + new Vector3(0, 1.04f, -.12f);
                     equipment.transform.rotation = Quaternion.Euler(45f, 0, 0); equipment.transform.SetParent(root, true);
                 }

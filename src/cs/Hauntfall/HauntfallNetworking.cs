@@ -136,7 +136,7 @@ namespace Hauntfall
             bool safeRoom = Vector3.Distance(Flat(GhostPosition), House.Rooms[HauntRoom].Center) < 4.2f;
             Ghost.Tick(dT, safeRoom, Vector3.Distance(oldGhost, GhostPosition) > 0.002f, HasCompulsionDevice());
             if (Ghost.Integrity <= 0f) { Finish(false, "The entity dissolved after ignoring its compulsions."); return; }
-            Phase = Ghost.Safe ? Phase.Safe : Ghost.HuntLeft > 0f ? Phase.Hunt : Phase.Dormant;
+            Phase = Ghost.Safe ? Phase.Preparation : Ghost.HuntLeft > 0f ? Phase.Hunt : Phase.Investigation;
             TickEncounter(dT);
             TickSabotage(dT, ghostMember.rending);
 

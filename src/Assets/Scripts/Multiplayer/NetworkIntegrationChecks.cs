@@ -166,7 +166,7 @@ namespace Hauntfall
                 Need(HauntingPresence.Instance.WhispersPlayed == 0,
                      "Private whisper is never played for the host observer or sender");
                 SupplyPickupStage();
-                WorldEquipment gearItem = game.Equipment.Find(i => i.holder == whisperTarget.id && i.tool == Tool.EMFMeter);
+                WorldEquipment gearItem = game.Equipment.Find(i => i.holder == whisperTarget.id && i.tool == (int)Tool.EMFMeter);
                 yield return Wait(() => gearItem.holder < 0, 5, "Remote drop releases an owned physical item");
                 yield return Wait(() => gearItem.holder == whisperTarget.id, 7,
                                   "Remote pickup reclaims the same authoritative item instance");
@@ -254,12 +254,12 @@ namespace Hauntfall
                 if (recipient)
                 {
                     yield return Wait(() => net.LastSnapshot.equipment != null &&
-                        System.Array.Exists(net.LastSnapshot.equipment, i => i.holder == net.LocalId && i.tool == Tool.EMFMeter), 3,
+                        System.Array.Exists(net.LastSnapshot.equipment, i => i.holder == net.LocalId && i.tool == (int)Tool.EMFMeter), 3,
                         "Remote investigator receives an owned meter");
                     // Exercise the drop and pickup path from a supplied equipment
                     // state: drop, then pick up while aiming at the exact
                     // authoritative item instance above.
-                    var item = System.Array.Find(net.LastSnapshot.equipment, i => i.holder == net.LocalId && i.tool == Tool.EMFMeter);
+                    var item = System.Array.Find(net.LastSnapshot.equipment, i => i.holder == net.LocalId && i.tool == (int)Tool.EMFMeter);
                     int itemId = item.id;
                     game.Tool = Tool.EMFMeter;
                     yield return new WaitForSecondsRealtime(.2f);

@@ -246,8 +246,8 @@ namespace Hauntfall {
 			yield return Until(() => net.InMatch, 15, "New contract begins");
 			yield return Until(() => g.MatchTime >= 2000, 5, "Fuse and stance stage arrives");
 			int readerId = net.Members.Find(m => m.id != 1 && m.id != net.GhostId).id;
-			bool reader = net.LocalId == readerId;
-			if (reader) {
+			bool isReader = net.LocalId == readerId;
+			if (isReader) {
 				g.AimForDevelopment(g.Electrical.fuses[0].position + Vector3.up * 0.04f);
 				yield return new WaitForSecondsRealtime(0.3f);
 				net.SendAction("houseUse", 200);
@@ -260,7 +260,7 @@ namespace Hauntfall {
 			else net.SendAction("blowFuse", -1);
 			yield return Until(() => g.MatchTime >= 2200 && g.Electrical.blown, 6, "Power cut reaches the client");
 			Need(!g.HousePower && g.House.Flames.TrueForAll(f => g.FlameLit(f.Id)), "Mains and candle states remain independent across the wire");
-			if (reader) {
+			if (isReader) {
 				g.SetCrouched(false, true);
 				g.AimForDevelopment(HauntGame.FusePanelPosition);
 				g.RepairForDevelopment(true);

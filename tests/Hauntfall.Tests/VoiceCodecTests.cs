@@ -1,0 +1,10 @@
+using Xunit;
+
+namespace Hauntfall.Tests
+{
+    public class VoiceCodecTests
+    {
+        [Fact]
+        public void VoiceRulesHold() => VoiceChecks.Rules((ok, label) => Assert.True(ok, label));
+    }
+}
