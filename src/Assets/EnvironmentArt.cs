@@ -47,7 +47,7 @@ namespace Hauntfall
         }
 
         public static GameObject Place(string id,Vector3 floorPosition,float yaw,
-            float width,float depth,float height,bool solid=false)
+            float width,float depth,float height,bool solid=true)
         {
             var art=Library;
             int index=Array.IndexOf(art.Ids,id);

@@ -41,7 +41,6 @@ namespace UnityEngine
         public double Len => Math.Sqrt(x * x + y * y + z * z);
         public D3 Norm { get { double l = Len; return l > 1e-300 ? this * (1 / l) : new D3(0, 0, 0); } }
         public double this[int i] => i == 0 ? x : i == 1 ? y : z;
-        public static D3 Of(int i, double v) => i == 0 ? new D3(v, 0, 0) : i == 1 ? new D3(0, v, 0) : new D3(0, 0, v);
     }
 
     // A collider's shape in world space: the box centre c, orthonormal axes a0..a2, half extents h, rounded by r
@@ -65,7 +64,8 @@ namespace UnityEngine
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
 
-        internal override void EngineAwake() { ignored = null; if (!All.Contains(this)) All.Add(this); }
+        // A copy made by Instantiate starts with no ignored pairs and rebuilds its own shape.
+        internal override void EngineAwake() { ignored = null; keptVersion = -1; if (!All.Contains(this)) All.Add(this); }
         internal override void EngineDestroy() { All.Remove(this); }
 
         // The box in local coordinates: centre, three unit directions and the half lengths along them.
@@ -246,7 +246,6 @@ namespace UnityEngine
             Phase(obstacles, me, start, ref pos, new D3(0, -(Math.Max(0, lifted) + Math.Max(0, -m.y)), 0), 2, ref flags);
             transform.position = pos.V;
             collisionFlags = (CollisionFlags)flags; isGrounded = (flags & 4) != 0;
-            if (Environment.GetEnvironmentVariable("PHYSDBG") != null && Time.frameCount % 20 == 0) Console.WriteLine("DBG cc " + transform.position + " g=" + isGrounded + " f=" + flags + " m=" + motion);
             return collisionFlags;
         }
 
@@ -291,8 +290,7 @@ namespace UnityEngine
                         double best = double.MaxValue; n = default; edge = false;
                         for (int k = 0; k < 3; k++)
                         {
-                            double lo = Math.Min(a[k], b[k]) - R, hi = Math.Max(a[k], b[k]) + R;
-                            double plus = o.h[k] - lo, minus = hi + o.h[k];
+                            double plus = o.h[k] - (Math.Min(a[k], b[k]) - R), minus = Math.Max(a[k], b[k]) + R + o.h[k];
                             if (plus < best) { best = plus; n = o.Ax(k); }
                             if (minus < best) { best = minus; n = -o.Ax(k); }
                         }

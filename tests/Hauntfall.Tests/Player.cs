@@ -12,7 +12,7 @@ namespace Hauntfall.Tests
     {
         public readonly Process Process;
         readonly StringBuilder output = new StringBuilder(), errors = new StringBuilder();
-        public Player(string arguments, string stdin = null, IDictionary<string, string> environment = null)
+        public Player(string arguments, string stdin = null, Dictionary<string, string> environment = null)
         {
             var start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll") + "\" " + arguments)
             { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
@@ -35,7 +35,7 @@ namespace Hauntfall.Tests
             Process.WaitForExit();
             return Process.ExitCode;
         }
-        public static (int code, string output, string errors) Run(string arguments, string stdin = null, int seconds = 120, IDictionary<string, string> environment = null)
+        public static (int code, string output, string errors) Run(string arguments, string stdin = null, int seconds = 120, Dictionary<string, string> environment = null)
         {
             using var player = new Player(arguments, stdin, environment);
             int code = player.Wait(seconds);
