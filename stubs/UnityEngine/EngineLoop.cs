@@ -186,7 +186,7 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogException(e); }
         }
 
-        // One frame: time, input, Tick, Start, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, destroys.
+        // One frame: time, input, Tick, Start, Update, coroutines, (Start), LateUpdate, OnGUI, end-of-frame coroutines, destroys.
         internal static void Frame(double realSeconds, bool first = false)
         {
             s_frame++; Time.frameCount = s_frame;
@@ -202,6 +202,7 @@ namespace UnityEngine
             StartPhase();
             CallAll(m => m.update);
             RunCoroutines(false);
+            StartPhase();   // Start comes before a behaviour's first Update *or* LateUpdate: ones made since Update start here
             CallAll(m => m.lateUpdate);
             try { GUI.BeginPass(); } catch (Exception e) { Debug.LogException(e); }
             try { CallAll(m => m.onGUI); }

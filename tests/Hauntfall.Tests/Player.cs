@@ -18,6 +18,7 @@ namespace Hauntfall.Tests
             { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
             start.Environment["HOME"] = Home;
             start.Environment["XDG_DATA_HOME"] = Path.Combine(Home, "data");
+            start.Environment["HAUNTFALL_STANDIN_STEAM_USER"] = "player-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             if (environment != null) foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
             Process = new Process { StartInfo = start };
             Process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };

@@ -8,6 +8,7 @@ namespace Hauntfall.Tests
         [Theory]
         [InlineData("-hauntfall-encounter-test", "HAUNTFALL_ENCOUNTER_OK")]
         [InlineData("-hauntfall-tension-test", "HAUNTFALL_TENSION_OK")]
+        [InlineData("-hauntfall-polish-test", "HAUNTFALL_POLISH_OK")]
         [InlineData("-hauntfall-steam-fallback-test", "HAUNTFALL_STEAM_FALLBACK_OK")]
         public void RunsToItsOkLine(string flag, string ok)
         {
