@@ -219,12 +219,12 @@ namespace UnityEngine
             DestroyAllNow();
         }
 
-        // Destroys every object now (OnDisable, OnDestroy), as the player does when it quits.
+        // Destroys every scene object now (OnDisable, OnDestroy), as the player does when it quits; registered assets stay, as Unity's do.
         internal static void DestroyAllNow()
         {
             s_destroyQueue.Clear();
             foreach (GameObject go in s_objects.ToArray())
-                if ((object)go != null && !go.m_destroyed && (object)go.m_transform != null && (object)go.m_transform.m_parent == null) DestroyNow(go);
+                if ((object)go != null && !go.m_destroyed && !go.m_isAsset && (object)go.m_transform != null && (object)go.m_transform.m_parent == null) DestroyNow(go);
             s_destroyQueue.Clear();
         }
 

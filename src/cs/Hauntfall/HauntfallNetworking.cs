@@ -58,7 +58,7 @@ namespace Hauntfall
         {
             if (!EquipmentEnabled) return;
             SyncEquipmentViews();
-            if (Net.IsHost) RefreshEquipmentDevices();
+            RefreshEquipmentDevices();
         }
 
         /// <summary>Executes a ghost action requested over the network and reports its status to the sender.</summary>
@@ -68,7 +68,7 @@ namespace Hauntfall
             // possession is accepted.
             if (Possession.Active && action != "possess") return;
             RefreshNetworkDevices();
-            string[] previousEvents = Events.ToArray();
+            string[] previousEvents = Events.ToArray(); Events.Clear();
             float previousCooldown = Ghost.AbilityCooldown;
             float previousHunt = Ghost.HuntLeft;
             int nearestProp = -1; float close = 4f;
