@@ -213,7 +213,7 @@ namespace UnityEngine
         public float radius { get; set; } = .5f;
         public Vector3 center { get; set; }
         public bool isGrounded { get; private set; }
-        internal float stepOffset = .3f, slopeLimit = 45f;
+        internal float stepOffset = .3f, slopeLimit = 45f, skinWidth = .08f;   // Unity's defaults; the skin keeps the capsule that far off what it touches
         internal CollisionFlags collisionFlags;
 
         // Upright capsule: segment centre c, half length h.y, radius r.
@@ -275,7 +275,7 @@ namespace UnityEngine
                 {
                     D3 centre = me.c + offset;
                     D3 up = new D3(0, me.h.y, 0), a = o.Local(centre - up), b = o.Local(centre + up);
-                    double d2 = Physics.SegmentBox(a, b, o.h, out double s), dist = Math.Sqrt(d2), R = me.r + o.r;
+                    double d2 = Physics.SegmentBox(a, b, o.h, out double s), dist = Math.Sqrt(d2), R = me.r + o.r + skinWidth;
                     double pen = R - dist; if (pen <= 1e-7) continue;
                     D3 pl = a + (b - a) * s, ql = Shape.Clamp(pl, o.h), n; bool edge;
                     if (dist > 1e-9)
