@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -56,6 +58,45 @@ namespace Hauntfall.Tests
                     VoiceChecks.LocalPreview(HauntGame.Instance.Voice, (ok, label) => Assert.True(ok, label));
                 }
                 finally { EngineLoop.DestroyAllNow(); }
+            }
+
+            // This process is a client listening; a host and a speaker (its microphone a generated voiced WAV) are processes.
+            // The speaker holds V beside the listener (heard), then again once the listener walked 13 m away (not heard).
+            [Fact]
+            public void SpeechReachesANearListenerAndNotAFarOne()
+            {
+                string wav = Path.Combine(Player.Home, "speech.wav"); Directory.CreateDirectory(Player.Home);
+                using (var w = new BinaryWriter(File.Create(wav)))   // 16 kHz 16-bit mono, 2 s: a 150 Hz buzz, 4 syllables a second
+                {
+                    w.Write("RIFF"u8); w.Write(64036); w.Write("WAVEfmt "u8); w.Write(16); w.Write(65537); w.Write(16000); w.Write(32000); w.Write(1048578); w.Write("data"u8); w.Write(64000);
+                    for (int i = 0; i < 32000; i++) { double t = i / 16000.0, s = 0; for (int h = 1; h < 9; h++) s += Math.Sin(300 * h * Math.PI * t) / h; w.Write((short)(6000 * s * (.6 + .4 * Math.Sin(8 * Math.PI * t)))); }
+                }
+                var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+                int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+                using var host = new Player(""); using var speaker = new Player("", environment: new() { ["HAUNTFALL_STANDIN_MICROPHONE"] = wav });
+                string code = Regex.Match(Screen(host, "ACCESS CODE: ", "click MULTIPLAYER", "field 4 " + port, "click HOST DIRECT IP"), @"ACCESS CODE: (\d+)").Groups[1].Value;
+                Environment.SetEnvironmentVariable("HAUNTFALL_STANDIN_STEAM_USER", "listener-" + Environment.ProcessId);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Player.Home, "in-process"));
+                EngineLoop.DestroyAllNow(); UnityPlayer.Placeholders.Register();
+                EngineLoop.Boot(typeof(HauntGame).Assembly);
+                var game = HauntGame.Instance; bool stop = false; Vector3 at = default;   // frames run in real time on their own thread
+                var frames = new Thread(() => { var clock = Stopwatch.StartNew(); for (double last = 0, now; !stop; last = now, at = game.PlayerPosition, Thread.Sleep(15)) EngineLoop.Frame((now = clock.Elapsed.TotalSeconds) - last, last == 0); });
+                void Until(Func<bool> done) { for (int i = 0; !done(); i++) { Assert.True(i < 100, "timed out"); Thread.Sleep(100); } }
+                try
+                {
+                    frames.Start();
+                    Input.StartReading(new StringReader($"click MULTIPLAYER\nfield 1 LISTENER\nfield 2 127.0.0.1\nfield 3 {code}\nfield 4 {port}\nclick JOIN DIRECT IP"));
+                    Until(() => game.Net.LocalMember != null); Input.StartReading(new StringReader("click Ready"));
+                    Screen(speaker, "SPEAKER (YOU)", "click MULTIPLAYER", "field 1 SPEAKER", "field 2 127.0.0.1", "field 3 " + code, "field 4 " + port, "click JOIN DIRECT IP", "wait 2", "click Ready");
+                    Screen(host, "[START CONTRACT]"); Screen(host, "ENTITY / ", "click START CONTRACT");
+                    Until(() => game.Net.InMatch);
+                    Screen(speaker, "MIC LIVE", "hold V 3"); Until(() => game.Voice.ReceivedFrames > 10);
+                    Input.StartReading(new StringReader("hold S 6")); Until(() => Vector3.Distance(at, game.Team.Find(a => a.PeerId != game.Net.LocalId).Position) > 13);
+                    int heard = game.Voice.ReceivedFrames;
+                    Screen(speaker, "MIC LIVE", "hold V 3"); Thread.Sleep(3000);
+                    Assert.Equal(heard, game.Voice.ReceivedFrames);
+                }
+                finally { stop = true; frames.Join(); EngineLoop.DestroyAllNow(); }
             }
         }
     }
