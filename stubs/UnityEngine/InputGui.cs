@@ -132,8 +132,10 @@ namespace UnityEngine
                     break;
                 case "click":
                     string text = Rest(line, 1);
-                    if (text.Length == 0) throw new ArgumentException("usage: click TEXT");
-                    GUI.ArmClick(text);
+                    int nth = 1, mark = text.LastIndexOf(" #", StringComparison.Ordinal);
+                    if (mark > 0 && int.TryParse(text.Substring(mark + 2), NumberStyles.None, CultureInfo.InvariantCulture, out int n)) { nth = n; text = text.Substring(0, mark).TrimEnd(); }
+                    if (text.Length == 0 || nth < 1) throw new ArgumentException("usage: click TEXT [#N] (N from 1)");
+                    GUI.ArmClick(text, nth);
                     break;
                 case "field":
                     if (parts.Length < 2 || !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int number) || number < 1)
@@ -207,7 +209,7 @@ namespace UnityEngine
         // A click/field command waits (armed) for the next pass, is live during it, and is reported at its end.
         static bool armed, live, done;
         static string clickText, fieldText;
-        static int fieldNumber;
+        static int fieldNumber, clickNumber, clickMatches;
         static GUISkin defaultSkin;
 
         public static Color color { get; set; } = Color.white;
@@ -221,6 +223,7 @@ namespace UnityEngine
         {
             Record(Kind.Button, text, 0);
             if (!live || done || clickText == null || !enabled || (text ?? "").IndexOf(clickText, StringComparison.OrdinalIgnoreCase) < 0) return false;
+            if (++clickMatches < clickNumber) return false;
             done = true;
             return true;
         }
@@ -266,14 +269,14 @@ namespace UnityEngine
         }
 
         internal static bool CommandPending => armed || live;
-        internal static void ArmClick(string text) { clickText = text; fieldText = null; armed = true; }
+        internal static void ArmClick(string text, int number) { clickText = text; clickNumber = number; fieldText = null; armed = true; }
         internal static void ArmField(int number, string text) { fieldNumber = number; fieldText = text; clickText = null; armed = true; }
 
         internal static void BeginPass()
         {
             drawing.Clear(); fieldCount = 0; scrollDepth = 0; inPass = true;
             enabled = true; color = Color.white; matrix = Matrix4x4.identity;
-            if (armed) { armed = false; live = true; done = false; }
+            if (armed) { armed = false; live = true; done = false; clickMatches = 0; }
         }
 
         internal static void EndPass()
@@ -283,7 +286,8 @@ namespace UnityEngine
             if (scrollDepth != 0) Console.Error.WriteLine("GUI Error: BeginScrollView without a matching EndScrollView");
             if (live && !done)
             {
-                if (clickText != null) Console.Error.WriteLine("input: click \"" + clickText + "\": no enabled button's text contains it");
+                if (clickText != null) Console.Error.WriteLine("input: click \"" + clickText + "\"" + (clickNumber > 1 ? " #" + clickNumber : "")
+                    + (clickMatches == 0 ? ": no enabled button's text contains it" : ": only " + clickMatches + " enabled button(s) contain it"));
                 else if (fieldNumber > fieldCount) Console.Error.WriteLine("input: field " + fieldNumber + ": only " + fieldCount + " text field(s) drawn");
                 else Console.Error.WriteLine("input: field " + fieldNumber + ": that text field is disabled");
             }

@@ -55,7 +55,11 @@ namespace Hauntfall.Tests
                 try
                 {
                     for (int i = 0; i < 10; i++) EngineLoop.Frame(1 / 60.0, i == 0);
-                    VoiceChecks.LocalPreview(HauntGame.Instance.Voice, (ok, label) => Assert.True(ok, label));
+                    var voice = HauntGame.Instance.Voice; VoiceChecks.LocalPreview(voice, (ok, label) => Assert.True(ok, label));
+                    float gain = voice.InputGain, volume = voice.Volume;   // F4 draws a − for PLAYBACK VOLUME, then one for MIC GAIN
+                    Input.StartReading(new StringReader("press F4\nclick − #2"));
+                    for (int i = 0; i < 200 && voice.InputGain == gain; i++) { Thread.Sleep(10); EngineLoop.Frame(1 / 60.0, false); }
+                    Assert.Equal(gain - .25f, voice.InputGain); Assert.Equal(volume, voice.Volume);
                 }
                 finally { EngineLoop.DestroyAllNow(); }
             }
