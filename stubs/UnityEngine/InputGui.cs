@@ -133,7 +133,7 @@ namespace UnityEngine
                 case "click":
                     string text = Rest(line, 1);
                     int nth = 1, mark = text.LastIndexOf(" #", StringComparison.Ordinal);
-                    if (mark > 0 && int.TryParse(text.Substring(mark + 2), NumberStyles.None, CultureInfo.InvariantCulture, out int n)) { nth = n; text = text.Substring(0, mark).TrimEnd(); }
+                    if (mark > 0 && int.TryParse(text.Substring(mark + 2), NumberStyles.None, CultureInfo.InvariantCulture, out int n)) { nth = n; text = Unquote(text.Substring(0, mark).TrimEnd()); }
                     if (text.Length == 0 || nth < 1) throw new ArgumentException("usage: click TEXT [#N] (N from 1)");
                     GUI.ArmClick(text, nth);
                     break;
@@ -174,10 +174,10 @@ namespace UnityEngine
                 while (i < line.Length && char.IsWhiteSpace(line[i])) i++;
                 while (i < line.Length && !char.IsWhiteSpace(line[i])) i++;
             }
-            string rest = line.Substring(i).Trim();
-            if (rest.Length >= 2 && rest[0] == '"' && rest[rest.Length - 1] == '"') rest = rest.Substring(1, rest.Length - 2);
-            return rest;
+            return Unquote(line.Substring(i).Trim());
         }
+
+        static string Unquote(string s) => s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"' ? s.Substring(1, s.Length - 2) : s;
 
         // Unity KeyCode names, any case; a lone digit means AlphaN.
         static string KeyName(string s)
