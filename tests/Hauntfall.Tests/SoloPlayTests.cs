@@ -20,17 +20,16 @@ namespace Hauntfall.Tests
                 if (home != null) { env["HOME"] = home; env["XDG_DATA_HOME"] = Path.Combine(home, "data"); }
                 player = new Player("", null, env);
             }
-            // Sends the commands (one a line), then `screen`, and returns what that screen printed.
+            // Sends the commands (one a line), then `screen`, and returns what the screens of this batch printed (a `screen` among the commands too).
             public string Do(string commands)
             {
                 player.Process.StandardInput.Write(commands.Trim() + "\nscreen\n"); player.Process.StandardInput.Flush();
-                screens++;
+                int first = screens; screens += 1 + commands.Split('\n').Count(l => l.Trim() == "screen");
                 for (var until = DateTime.UtcNow.AddSeconds(90); ; Thread.Sleep(50))
                 {
-                    string o = player.Output; int end = -1;
-                    for (int i = 0; i < screens && (end = o.IndexOf("=== end screen ===", end + 1, StringComparison.Ordinal)) >= 0; i++) { }
-                    int start = end < 0 ? -1 : o.LastIndexOf("=== screen ===", end, StringComparison.Ordinal);
-                    if (start >= 0) return o.Substring(start, end - start);
+                    string o = player.Output; int end = -1, start = -1;
+                    for (int i = 0; i < screens && (end = o.IndexOf("=== end screen ===", end + 1, StringComparison.Ordinal)) >= 0; i++) if (i == first) start = o.LastIndexOf("=== screen ===", end, StringComparison.Ordinal);
+                    if (end >= 0 && start >= 0) return o.Substring(start, end - start);
                     if (DateTime.UtcNow > until || player.Process.HasExited) throw new TimeoutException(o + player.Errors);
                 }
             }
@@ -55,8 +54,9 @@ namespace Hauntfall.Tests
             Has("E / Open Front door", s.Do("look 42.857 5.38\nhold W 3\nwait 3.1\nlook 65.505 0\nhold W 4.1\nwait 4.3\nlook -22.648 0\nhold W 1\nwait 1.1"));
             Has("HIDDEN / Light is leaking", s.Do("press E\nwait 1.5\nhold W 1.089\nwait 1.2\nlook -42.857 0\nhold W 0.41\nwait 0.6\npress E\nwait 0.3"));
             Has("HIDDEN / Stay dark", s.Do("press F\nwait 0.3"));
-            Has("SPRINT", s.Do("press E\nwait 0.3\npress F\nlook 85.714 0\nhold LeftShift W 0.767\nwait 0.9"));
-            Has("CROUCHED / quiet steps", s.Do("hold LeftControl 1\nwait 0.5"));
+            // One batch: stamina refills in about a second, so the crouch follows the sprint's screen without waiting on the test.
+            string[] sprint = s.Do("press E\nwait 0.3\npress F\nlook 85.714 0\nhold LeftShift W 0.767\nwait 0.9\nscreen\nhold LeftControl 1\nwait 0.5").Split("=== end screen ===");
+            Has("SPRINT", sprint[0]); Has("CROUCHED / quiet steps", sprint[1]);
             // North into the room divider: the wall holds the player in the parlor, then east into its corner.
             Assert.StartsWith("=== screen ===\nPARLOR", s.Do("wait 0.6\nlook -42.857 0\nhold W 3\nwait 3.1\nlook 42.857 0\nhold W 1.5\nwait 1.6").Replace("\r", ""));
             Has("E / Switch off room lights", s.Do("look 42.857 0\nhold W 0.5\nwait 0.6\nlook -3.333 -4.05\nwait 0.2"));
