@@ -206,7 +206,7 @@ namespace Hauntfall
             if (searchCooldown > 0f) return true; searchCooldown = 2.5f; place.Open();
             var hiding = Team.Find(a => a.Alive && a.Hiding == place.Id);
             if (hiding != null) ExitHiding(hiding, true);
-            if (Net.InMatch) Net.Emit("search", place.Entry, place.Id);
+            if (Net.InMatch) { if (hiding == null) Net.Emit("search", place.Entry, place.Id); }
             else HouseSoundscape.OneShot(DoorAudio.OpenClip, place.Entry + Vector3.up, 0.23f, 14f, 1f);
             return true;
         }

@@ -41,6 +41,23 @@ namespace Hauntfall.Tests
             Screen(client, "CARRY 0 / 3");
         }
 
+        // A client that stops reading: once the host's queue for it overflows, the link is closed and the game is told it is lost.
+        [Fact]
+        public void APeerThatStopsReadingIsReportedLostWhenItsQueueOverflows()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            using var host = new NetTransport(); host.Listen(port, true);
+            using var peer = new TcpClient(); peer.Connect(IPAddress.Loopback, port);
+            NetTransport.Event item = null;
+            for (int i = 0; i < 250 && item?.Kind != "connected"; i++) if (!host.Poll(out item)) Thread.Sleep(20);
+            Assert.Equal("connected", item?.Kind);
+            string state = new string('x', 60000);
+            for (int i = 0; i < 1000; i++) host.Send(item.Id, state);
+            for (int i = 0; i < 250 && item?.Kind != "lost"; i++) if (!host.Poll(out item)) Thread.Sleep(20);
+            Assert.Equal("lost", item?.Kind);
+        }
+
         // Boots the game in this process (static engine state), so it runs alone.
         [Collection("In-process engine")]
         public class InProcess

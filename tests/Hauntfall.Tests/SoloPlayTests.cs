@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using UnityEngine;
 using Xunit;
 
 namespace Hauntfall.Tests
@@ -146,6 +147,29 @@ namespace Hauntfall.Tests
             {
                 Has("Current: 1600 × 900 · Fullscreen", s.Do("wait 1\npress F2\nwait 0.2"));
                 Assert.Equal(0, s.Quit());
+            }
+        }
+
+        // Boots the game in this process (static engine state), so it runs alone.
+        [Collection("In-process engine")]
+        public class InProcess
+        {
+            [Fact]
+            public void TheFourObjectiveStationsShowTheirLiveInstructions()
+            {
+                Environment.SetEnvironmentVariable("HAUNTFALL_STANDIN_STEAM_USER", "objectives-" + Environment.ProcessId);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Player.Home, "in-process"));
+                EngineLoop.DestroyAllNow(); UnityPlayer.Placeholders.Register();
+                EngineLoop.Boot(typeof(HauntGame).Assembly);
+                try
+                {
+                    Input.StartReading(new StringReader("click PLAY AS INVESTIGATOR"));
+                    for (int i = 0; i < 200 && !HauntGame.Instance.Playing; i++) { Thread.Sleep(10); EngineLoop.Frame(1 / 60.0, i == 0); }
+                    for (int i = 0; i < 20; i++) EngineLoop.Frame(1 / 60.0, false);
+                    var labels = UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(t => t.name == "Live objective instructions").ToList();
+                    Assert.Equal(4, labels.Count); Assert.Contains(labels, t => t.text.Contains("HOLD C / RELAY IDLE"));
+                }
+                finally { EngineLoop.DestroyAllNow(); }
             }
         }
     }

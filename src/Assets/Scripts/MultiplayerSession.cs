@@ -37,7 +37,7 @@ namespace Hauntfall
             if (!VoiceCodec.Decode(opus, out float[] pcm)) return false; speaker.voiceSequence=message.voiceSeq; if(VoiceCodec.Rms(pcm)<.008f)return false;
             if(game.Possession.Active&&speaker.id==game.Possession.Victim)return false;
             bool bodyVoice=speaker.id==GhostId&&!game.Possession.Active; if(bodyVoice&&game.Ghost.Safe)return false;
-            foreach(var listener in Members) if(listener.id!=speaker.id&&listener.alive&&VoiceRoute(speaker,listener,out var point,out var gain)){ if(!bodyVoice&&listener.id==GhostId&&game.Ghost.HuntLeft>0)game.HearVoice(speaker,point); SendVoice(listener.id,new NetMessage{type="voice",id=speaker.id,voice=message.voice,voiceSeq=message.voiceSeq,epoch=RoundToken,voiceBody=BodyVoiceProfile(speaker),radio=bodyVoice,voiceOccluded=speaker.hiding>=0||Physics.Linecast(point,listener.position+Vector3.up*1.4f,-5,QueryTriggerInteraction.Ignore),position=point,voiceGain=gain});}
+            foreach(var listener in Members) if(listener.id!=speaker.id&&listener.alive&&VoiceRoute(speaker,listener,out var point,out var gain)){ if(!bodyVoice&&listener.id==GhostId&&game.Ghost.HuntLeft>0)game.HearVoice(speaker,point); SendVoice(listener.id,new NetMessage{type="voice",id=speaker.id,voice=message.voice,voiceSeq=message.voiceSeq,epoch=RoundToken,voiceBody=BodyVoiceProfile(speaker),radio=bodyVoice,voiceOccluded=(speaker.id==GhostId&&game.Possession.Active?Members.Find(m=>m.id==game.Possession.Victim)??speaker:speaker).hiding>=0||Physics.Linecast(point,listener.position+Vector3.up*1.4f,-5,QueryTriggerInteraction.Ignore),position=point,voiceGain=gain});}
             if(bodyVoice)game.RadioVoiceLeft=.2f; return true;
         }
         public bool VoiceRoute(NetMember speaker,NetMember listener,out Vector3 point,out float gain)
@@ -46,7 +46,7 @@ namespace Hauntfall
             if(speaker.id==GhostId&&!game.Possession.Active){if(game.Ghost.Safe||listener.id==GhostId)return false;foreach(var device in Devices)if(device.tool==(int)Tool.SpiritBox)ChooseBox(speaker,listener,device.position+Vector3.up*.2f,ref point,ref gain);foreach(var m in Members)if(m.id!=GhostId&&m.alive&&m.hiding<0&&m.tool==(int)Tool.SpiritBox&&game.OwnsTool(m.id,Tool.SpiritBox))ChooseBox(speaker,listener,m.position+Vector3.up,ref point,ref gain);return gain>=.015f;}
             var original=speaker.id==GhostId&&game.Possession.Active?Members.Find(m=>m.id==game.Possession.Victim)??speaker:speaker;
             point=original.hiding>=0?game.House.HidingPlaces[original.hiding].Entry:original.position;
-            bool muffled=speaker.hiding>=0||Physics.Linecast(original.position+Vector3.up*VoiceRules.Height(original),listener.position+Vector3.up*VoiceRules.Height(listener),-5,QueryTriggerInteraction.Ignore);
+            bool muffled=original.hiding>=0||Physics.Linecast(original.position+Vector3.up*VoiceRules.Height(original),listener.position+Vector3.up*VoiceRules.Height(listener),-5,QueryTriggerInteraction.Ignore);
             gain=VoiceRules.Gain(original.position,listener.position,muffled);point+=Vector3.up*VoiceRules.Height(original);return gain>=.015f;
         }
         void ChooseBox(NetMember speaker,NetMember listener,Vector3 box,ref Vector3 point,ref float gain)
@@ -261,7 +261,7 @@ namespace Hauntfall
                 return;
             }
             var member = Members.Find(m => m.id == id);
-            transport.Drop(id);pending.Remove(id);
+            if(!closing.ContainsKey(id))transport.Drop(id);pending.Remove(id);
             if (member == null) return;
             Members.Remove(member);
             if (InMatch) {

@@ -117,7 +117,7 @@ public sealed class NetTransport : IGameTransport, IDisposable {
         public void Send(string json) {
             var payload=Encoding.UTF8.GetBytes(json);
             if (payload.Length>MaxFrame) throw new IOException("Message is too large");
-            if (Interlocked.Increment(ref queued)>MaxQueued) { Interlocked.Decrement(ref queued); Dispose(); return; }
+            if (Interlocked.Increment(ref queued)>MaxQueued) { Interlocked.Decrement(ref queued); if (Volatile.Read(ref closed)==0) notify("lost","Connection too slow"); Dispose(); return; }
             outgoing.Enqueue(payload); wake.Set();
         }
         void ReadExact(byte[] data) { int sofar=0; while (sofar<data.Length) { int count=stream.Read(data,sofar,data.Length-sofar); if (count==0) throw new IOException("Connection closed"); sofar+=count; } }

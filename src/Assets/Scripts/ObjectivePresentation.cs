@@ -66,7 +66,7 @@ namespace Hauntfall
                 bool candleBurning = i < 2 || g.FlameLit(g.House.AnchorFlames[i - 2]);
                 string instructions = candleBurning ? state : "CANDLE EXTINGUISHED / E TO RELIGHT";
                 labels[i].text = HauntGame.ObjectiveNames[i] + "\n" + (done ? "COMPLETE / +60s WARD" : carrier + "\n" + instructions + " / " + Mathf.FloorToInt((i < 2 ? c.survey : c.binding) / 12f * 100f) + "%");
-                labels[i].gameObject.SetActive(false);
+                labels[i].gameObject.SetActive(true);
                 if (g.ViewCamera != null) labels[i].transform.rotation = g.ViewCamera.transform.rotation;
                 if (lamps[i] != null) lamps[i].material.color = done ? new Color(.2f, .8f, .5f) : active ? new Color(.65f, .8f, .25f) : new Color(.5f, .23f, .07f);
             }

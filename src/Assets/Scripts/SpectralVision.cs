@@ -26,6 +26,6 @@ namespace Hauntfall
             }
             for (int i = 0; i < silhouettes.Count; i++) { silhouettes[i].SetActive(i < contacts.Length); if (i < contacts.Length) silhouettes[i].transform.position = contacts[i]; }
         }
-        void OnDestroy() { RenderSettings.ambientSkyColor = sky; RenderSettings.ambientEquatorColor = equator; RenderSettings.ambientGroundColor = ground; foreach (GameObject model in silhouettes) if (model != null) Object.Destroy(model); if (thermal != null) Object.Destroy(thermal); }
+        void OnDestroy() { RenderSettings.ambientSkyColor = sky; RenderSettings.ambientEquatorColor = equator; RenderSettings.ambientGroundColor = ground; foreach (GameObject model in silhouettes) if (model != null) Object.Destroy(model); if (thermal != null) Object.Destroy(thermal); if (nightLight != null) Object.Destroy(nightLight.gameObject); }
     }
 }

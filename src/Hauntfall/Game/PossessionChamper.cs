@@ -110,7 +110,7 @@ namespace Hauntfall
             var crtLight = new GameObject("CRT light").AddComponent<Light>();
             crtLight.transform.position = Origin + new Vector3(0, 1.8f, .5f); crtLight.type = LightType.Point;
             crtLight.color = new Color(.52f, .75f, .67f); crtLight.range = 7; crtLight.intensity = 1.3f;
-            crtLight.cullingMask = 1 << 29;
+            crtLight.cullingMask = 1 << 29; crtLight.transform.SetParent(root.transform, true);
             world.cullingMask &= ~(1 << 29);
         }
 

@@ -376,7 +376,7 @@ namespace Hauntfall
         {
             if (action == "hunt") return;
             if (action == "switch" || action == "snuff" || action == "lightCandle" || action == "fuseBlow" || action == "powerRestore") { ElectricalPresentation.PlaySound(action, position); return; }
-            if (action == "objectiveComplete") { HouseSoundscape.OneShot(HouseSoundscape.Clip("Radio"), position + Vector3.up, 0.16f, DeceptionCost, 1.15f); return; }
+            if (action == "objectiveComplete") { HouseSoundscape.OneShot(HouseSoundscape.Clip("Radio"), position + Vector3.up, 0.16f, 10f, 1.15f); return; }
             // Every peer hears entity-created deceit regardless of who initiated it;
             // the ghost and its possessed body get no local warning.
             if (action == "falseSteps") { DeceptionAudio.Steps(position); return; }

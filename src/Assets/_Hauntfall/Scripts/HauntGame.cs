@@ -17,10 +17,10 @@ namespace Hauntfall
             float oldHunt=Ghost.HuntLeft, oldManifest=Ghost.ManifestLeft, oldEnergy=Ghost.Stamina, oldDecoy=DecoyLeft; Ghost.HuntLeft=Ghost.ManifestLeft=0; Ghost.Stamina=100; DecoyLeft=4;
             NetSnapshot falseSense=CaptureNetworkSnapshot(viewer); require(falseSense.appearance==(int)Appearance && falseSense.profile==-1 && falseSense.ghost==Vector3.zero,"False apparition shares its visual model without exposing the invisible entity or type");
             Ghost.HuntLeft=oldHunt;Ghost.ManifestLeft=oldManifest;Ghost.Stamina=oldEnergy;DecoyLeft=oldDecoy;
-            HouseDoor door = House.Doors[1]; door.SetState(false,false,true); Physics.SyncTransforms(); Vector3 outside = door.Threshold - door.transform.forward * .6f + Vector3.up * .08f, inside = door.Threshold + door.transform.forward * .6f + Vector3.up * .08f;
+            HouseDoor door = House.Doors[1]; bool oldOpen = door.IsOpen, oldReverse = door.Reverse; door.SetState(false,false,true); Physics.SyncTransforms(); Vector3 outside = door.Threshold - door.transform.forward * .6f + Vector3.up * .08f, inside = door.Threshold + door.transform.forward * .6f + Vector3.up * .08f;
             Ghost.Profile = GhostProfile.All[0]; ghost.position = outside; ghost.credit = 3; ghost.lastPose = Time.realtimeSinceStartup; AcceptNetworkPose(ghost,new NetMessage { position = inside }); require(ghost.position == inside && !door.IsOpen, "Server accepts Wraith movement through a closed door");
             Ghost.Profile = GhostProfile.All[1]; ghost.position = outside; ghost.credit = 3; ghost.lastPose = Time.realtimeSinceStartup; AcceptNetworkPose(ghost,new NetMessage { position = inside }); require(ghost.position == outside && !door.IsOpen, "Server rejects the same door crossing for other ghost types");
-            Ghost.Profile = profile; Ghost.Age = oldAge; HeatLeft = oldHeat; GhostPosition=point; ghost.position = oldG; viewedActor.Position=oldV; viewedActor.Hiding=oldHide; viewer.hiding=oldViewerHide; Net.Correct(ghost.id, oldG); if (GhostRole) SetLocalNetworkPosition(oldG);
+            Ghost.Profile = profile; Ghost.Age = oldAge; HeatLeft = oldHeat; GhostPosition=point; ghost.position = oldG; viewedActor.Position=oldV; viewedActor.Hiding=oldHide; viewer.hiding=oldViewerHide; door.SetState(oldOpen,oldReverse,true); Net.Correct(ghost.id, oldG); if (GhostRole) SetLocalNetworkPosition(oldG);
         }
 
         public void AimForDevelopment(Vector3 target)
@@ -241,7 +241,7 @@ namespace Hauntfall
         }
         public bool BlowFuse()
         {
-            if(!Playing||Phase==Phase.Finished||Ghost.Safe||Possession.Active||Electrical.blown||FuseBlowCooldown>0||Ghost.Power<45f||Vector3.Distance(GhostPosition+Vector3.up*CrouchSpeed,FusePanelPosition)>3)return false;
+            if(!Playing||Phase==Phase.Finished||Ghost.Safe||Possession.Active||Electrical.blown||FuseBlowCooldown>0||Ghost.Power<45f||Vector3.Distance(GhostPosition+Vector3.up*1.35f,FusePanelPosition)>3)return false;
             Vector3 eye=GhostPosition+Vector3.up*1.4f;
             if(Physics.Linecast(eye,FusePanelPosition+Vector3.right*.15f,~((1<<2)|(1<<27)),QueryTriggerInteraction.Ignore))return false;
             if(!Ghost.Spend(18f))return false;

@@ -8,7 +8,7 @@ namespace Hauntfall
     {
         public static Material Make(string name,Color color,SurfacePattern pattern,float gloss=0.1f)
         {
-            Material material=new Material(EnvironmentArt.Surface(pattern));material.name=name;
+            Material material=new Material(EnvironmentArt.Surface(pattern));material.name=name;material.SetFloat("_Glossiness",gloss);
             float brightest=Mathf.Max(color.r,Mathf.Max(color.g,color.b));
             Color tint=brightest>.001f?color/brightest:Color.white;
             material.color=Color.Lerp(Color.white,tint,pattern==SurfacePattern.Cloth?.7f:.35f);

@@ -27,7 +27,7 @@ namespace Hauntfall
   void Add(Vector2Int size){if(size.x>=640&&size.y>=480&&!Resolutions.Contains(size))Resolutions.Add(size);}
   void StageCurrent()
   {
-   var current=new Vector2Int(Screen.width,Screen.height);Add(current);ResolutionIndex=Resolutions.IndexOf(current);
+   var current=new Vector2Int(Screen.width,Screen.height);Add(current);ResolutionIndex=Mathf.Max(0,Resolutions.IndexOf(current));
    PendingMode=Screen.fullScreenMode==FullScreenMode.Windowed?FullScreenMode.Windowed:FullScreenMode.FullScreenWindow;
   }
   void Update()
@@ -67,7 +67,7 @@ namespace Hauntfall
   public void Revert()
   {
    if(!Previewing)return;Screen.SetResolution(previousResolution.x,previousResolution.y,previousMode);
-   Previewing=false;Add(previousResolution);ResolutionIndex=Resolutions.IndexOf(previousResolution);PendingMode=previousMode;
+   Previewing=false;Add(previousResolution);ResolutionIndex=Mathf.Max(0,Resolutions.IndexOf(previousResolution));PendingMode=previousMode;
    Message="Previous display setting restored.";
   }
   void Start()
