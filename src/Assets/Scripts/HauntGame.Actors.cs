@@ -5,7 +5,7 @@ namespace Hauntfall {
   void InvestigatorInput(float dt){
    if(LocalPossessed){Reading="YOUR BODY IS NOT YOUR OWN";return;}
    if(PlayerDead){Hint="ECHO / E disturb an object to feed the entity. Tab opens the journal.";
-    if(Input.GetKeyDown(KeyCode.E) && nextEcho<7){Ghost.Reward(8,1,InteractionKind.Echo);nextEcho=DeceptionCost;if(!Net.InMatch)HouseSoundscape.OneShot(knock,PlayerPosition+Vector3.up,.3f,14,1);Log("Your echo fed the entity. Press Enter to end the contract.");}
+    if(Input.GetKeyDown(KeyCode.E) && nextEcho<7){Ghost.Reward(8,1,InteractionKind.Echo);nextEcho=10;if(!Net.InMatch)HouseSoundscape.OneShot(knock,PlayerPosition+Vector3.up,.3f,14,1);Log("Your echo fed the entity. Press Enter to end the contract.");}
     if(Input.GetKeyDown(KeyCode.Return)) Finish(true,"You returned as an echo. The entity holds the house.");return;}
    for(int number=0; number<6; number++) if(Input.GetKeyDown(KeyCode.Alpha1+number)){Tool=(Tool)number;scanTime=0;}
    SoloEquipmentInput();
@@ -30,7 +30,7 @@ namespace Hauntfall {
    if(Possession.Active) return;
    if(Possession.CanBegin(Ghost) && Sees(Team[0],4)){BeginPossession();if(Possession.Active)return;}
    if(Ghost.HuntLeft>0){if(!PlayerDead){Vector3 goalHunt=Chase.Memory>0?Chase.LastKnown:House.Rooms[HauntRoom].Center;NavigateGhost(goalHunt,GhostMoveSpeed,dt);HidingPlace place=NearestHiding(GhostPosition,2);if(place!=null && Chase.Memory>0 && Vector3.Distance(place.Entry,Chase.LastKnown)<1.8f){SearchHidingPlace();return;}}else NavigateGhost(House.Rooms[HauntRoom].Center,2,dt);return;}
-   if(Finale.Seals!=0 && Finale.Recovery<=0 && Ghost.Energy>=ObjectiveSeconds)
+   if(Finale.Seals!=0 && Finale.Recovery<=0 && Ghost.Energy>=12)
    {Vector3 goalSeal=SealPosition(LastSeal);NavigateGhost(goalSeal,2.2f,dt);TickSabotage(dt,Vector3.Distance(GhostPosition,goalSeal)<1.7f);return;}
    if(Ghost.Profile.Kind==GhostKind.Banshee && Quarry<0 && !Ghost.Safe) MarkQuarry();
    aiDestinationTime-=dt;if(aiDestinationTime<=0){aiDestination=Ghost.Stamina<40||UnityEngine.Random.value<.55f?House.Rooms[HauntRoom].Center+new Vector3(1,0,-1):PlayerPosition+new Vector3(2,0,1);aiDestinationTime=7;}
@@ -47,7 +47,7 @@ namespace Hauntfall {
    bool readyToLeave=Found.Count>=2;
    foreach(Investigator agent in Team)
     if(!Possession.Active||agent.PeerId!=Possession.Victim){
-    if(!agent.Alive){agent.EchoCooldown-=dt;if(agent.EchoCooldown<=0){Ghost.Reward(5,1,InteractionKind.Echo);agent.EchoCooldown=ObjectiveSeconds;}continue;}
+    if(!agent.Alive){agent.EchoCooldown-=dt;if(agent.EchoCooldown<=0){Ghost.Reward(5,1,InteractionKind.Echo);agent.EchoCooldown=12;}continue;}
     if(agent.Hiding>=0&&Phase!=Phase.Hunt)ExitHiding(agent,false);
      agent.Sprinting=Phase==Phase.Hunt&&agent.Hiding<0;
     Vector3 target=House.Rooms[(Mathf.FloorToInt(MatchTime/16)+Team.IndexOf(agent))%House.Rooms.Length].Center;
@@ -71,7 +71,7 @@ namespace Hauntfall {
     if(House.Inside(agent.Position)&&House.RoomAt(agent.Position)==HauntRoom&&!Devices.ContainsKey(CompulsionTool)){PlaceAICompulsion(agent);Log("Investigators deployed your compulsion device in the haunt room.");}
     }
    if(SignalTime>0 && !Ghost.Safe && Team.Exists(agent=>agent.Alive && House.Inside(agent.Position) && House.RoomAt(agent.Position)==HauntRoom))
-   {compulsionExposure+=dt;if(compulsionExposure>=ScareRepeatRecovery)foreach(Evidence proven in Ghost.Profile.Evidence)Found.Add(proven);}
+   {compulsionExposure+=dt;if(compulsionExposure>=90)foreach(Evidence proven in Ghost.Profile.Evidence)Found.Add(proven);}
    Investigator finishing=Team.Find(agent=>agent.Alive&&agent.Hiding<0&&Vector3.Distance(agent.Position,FinaleTarget)<1.4f);
    TickFinale(dt,finishing,readyToLeave&&Investigation.Ready&&finishing!=null,(int)Ghost.Profile.Kind);
   }
@@ -133,7 +133,7 @@ namespace Hauntfall {
   {
    FeaturedGhost=0;StartMatch(false);Ghost.Age=61;MatchTime=61;Phase=Phase.Investigation;
    Investigator target=Team[0];target.Position=new Vector3(-4,.08f,-5);SetLocalNetworkPosition(target.Position);
-   GhostPosition=new Vector3(-4,.08f,-3.5f);Ghost.Power=55;Ghost.Energy=ObjectiveWardCredit;
+   GhostPosition=new Vector3(-4,.08f,-3.5f);Ghost.Power=55;Ghost.Energy=60;
    BeginPossession();
   }
   public void CheckPresence(Action<bool,string> require)
@@ -164,9 +164,9 @@ namespace Hauntfall {
    }
    local.Hiding=0;require(!Whisper() && Ghost.Energy==30,"Whispers cannot discover hiding investigators");
    local.Hiding=-1;local.Alive=false;require(!Whisper(),"Whispers cannot target an echo");local.Alive=true;
-   require(Whisper() && Ghost.Energy==31 && Ghost.AbilityCooldown==DeceptionCost,"Valid whisper costs energy and rewards a witnessed interaction");
+   require(Whisper() && Ghost.Energy==31 && Ghost.AbilityCooldown==10,"Valid whisper costs energy and rewards a witnessed interaction");
    float energy=Ghost.Energy;require(!Whisper() && Ghost.Energy==energy,"Shared cooldown rejects whisper spam");
-   Ghost.AbilityCooldown=0;Ghost.HuntLeft=DeceptionCost;require(!Whisper() && Ghost.Energy==energy,"Whisper cannot interrupt hunt pacing");
+   Ghost.AbilityCooldown=0;Ghost.HuntLeft=10;require(!Whisper() && Ghost.Energy==energy,"Whisper cannot interrupt hunt pacing");
    Ghost.HuntLeft=0;Possession.Victim=local.PeerId;Possession.Left=5;
    require(!BreathAt(local.Position,true,local.PeerId) && InterferenceAt(local.Position,true,local.PeerId)==0 && !Whisper(),"Possession does not emit separate ghost presence");
    Possession.Victim=-1;Possession.Left=0;

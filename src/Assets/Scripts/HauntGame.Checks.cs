@@ -91,7 +91,7 @@ namespace Hauntfall { public sealed partial class HauntGame : MonoBehaviour {
     Ghost.Energy=30;Vector3 clear=slammed.Position;slammed.Position=target.Threshold;
     require(!SlamDoor(target)&&Ghost.Energy==30&&target.IsOpen,"Occupied threshold rejects a slam before payment");
     slammed.Position=clear;int slams=audio.Slams;
-    require(SlamDoor(target)&&!target.IsOpen&&target.Slamming&&Ghost.Energy==31&&Mathf.Abs(Ghost.Power-1.1f)<.001f&&Ghost.AbilityCooldown==DeceptionCost,
+    require(SlamDoor(target)&&!target.IsOpen&&target.Slamming&&Ghost.Energy==31&&Mathf.Abs(Ghost.Power-1.1f)<.001f&&Ghost.AbilityCooldown==10,
       "Witnessed slam costs energy and earns a rate-limited disturbance reward");
     target.Tick(.2f);
     require(!target.Slamming&&Mathf.Abs(target.SwingAngle)<.01f&&audio.Slams==slams+1,"Fast closure produces one impact at contact");
@@ -102,7 +102,7 @@ namespace Hauntfall { public sealed partial class HauntGame : MonoBehaviour {
     require(!SlamDoor(target)&&Ghost.Energy==31,"Repeated slam cannot bypass shared cooldown");
     Ghost.AbilityCooldown=0;
     require(SlamDoor(target)&&Ghost.Energy==27&&Mathf.Abs(Ghost.Power-1.1f)<.001f,"Reward recovery prevents repeated slams farming power");
-    target.Tick(.2f);target.SetState(true,true,true);Ghost.AbilityCooldown=0;Ghost.Energy=30;Ghost.HuntLeft=DeceptionCost;
+    target.Tick(.2f);target.SetState(true,true,true);Ghost.AbilityCooldown=0;Ghost.Energy=30;Ghost.HuntLeft=10;
     require(SlamDoor(target)&&Ghost.Energy==26,"A hunt can include a door slam at its normal cost");
     slams=audio.Slams;Vector3 blocked=slammed.Position;slammed.Position=target.Threshold;
     target.Tick(.2f);
@@ -150,7 +150,7 @@ namespace Hauntfall { public sealed partial class HauntGame : MonoBehaviour {
     require(CaptureNetworkSnapshot(pm).seals==3&&CaptureNetworkSnapshot(pm).chant==0,
       "Sabotage outcome is authoritative in investigator snapshot");
     Ghost.Profile=GhostProfile.All[0];Ghost.Age=61;Ghost.HuntLeft=0;Ghost.Power=55;
-    Ghost.Energy=ObjectiveWardCredit;Ghost.AbilityCooldown=0;Possession=new PossessionState();
+    Ghost.Energy=60;Ghost.AbilityCooldown=0;Possession=new PossessionState();
     p.Position=new Vector3(-4,.08f,-5);p.EscapeGrace=0;pm.position=p.Position;
     gm.position=new Vector3(-4,.08f,-3.5f);gm.yaw=180;GhostPosition=gm.position;
     if(GhostRole)SetLocalNetworkPosition(gm.position);
@@ -228,8 +228,8 @@ namespace Hauntfall { public sealed partial class HauntGame : MonoBehaviour {
     GhostPosition=SealPosition(2);TickSabotage(2.1f,true);
     require(!Finale.Prepared&&Finale.Seals==3&&Finale.Chant==0&&Ghost.Energy==38&&Ghost.Integrity==92,"Rending removes seal and chant at energy and integrity cost");
     TickSabotage(3,true);require(Finale.Seals==3,"Rend recovery prevents repeated deletion");
-    Finale=new FinaleState();investigator.Position=SealPosition(0);Ghost.Power=0;Ghost.Energy=DeceptionCost;
-    TickFinale(3.1f,investigator,true,0);require(Finale.Seals==0&&Finale.Disrupted==DeceptionCost&&
+    Finale=new FinaleState();investigator.Position=SealPosition(0);Ghost.Power=0;Ghost.Energy=10;
+    TickFinale(3.1f,investigator,true,0);require(Finale.Seals==0&&Finale.Disrupted==10&&
       Ghost.Power==20&&Ghost.Energy==55,"Wrong rite collapses preparations and empowers ghost");
     Finale=new FinaleState();for(int i=0;i<3;i++){investigator.Position=SealPosition(i);TickFinale(3.1f,investigator,true,3);}
     investigator.Position=AltarPosition;TickFinale(18,investigator,true,3);require(Phase==Phase.Finished,"Completed three-seal chant banishes ghost");
@@ -238,7 +238,7 @@ namespace Hauntfall { public sealed partial class HauntGame : MonoBehaviour {
     FeaturedGhost=0;StartMatch(true);Ghost.Age=61;MatchTime=61;Phase=Phase.Investigation;
     investigator=Team[0];investigator.Position=new Vector3(-4,.08f,-5);
     GhostPosition=new Vector3(-4,.08f,-3.5f);SetLocalNetworkPosition(GhostPosition);rig.transform.rotation=Quaternion.Euler(0,180,0);
-    Ghost.Power=55;Ghost.Energy=ObjectiveWardCredit;BeginPossession();
+    Ghost.Power=55;Ghost.Energy=60;BeginPossession();
     require(Possession.Active&&Possession.Victim==investigator.PeerId&&Ghost.Power==20&&Ghost.Energy==30,"Possession transfers control and consumes power and energy");
     BeginHunt();require(Ghost.HuntLeft==0,"Possession cannot turn into an unannounced contact hunt");
     require(!ToggleHiding(investigator),"Possessed body cannot hide to trap its owner");
@@ -246,8 +246,8 @@ namespace Hauntfall { public sealed partial class HauntGame : MonoBehaviour {
     UseHolyWater(helper,Vector3.right);require(Possession.Active&&helper.HolyWater==2,"Missed holy water costs a dose and does not remotely expel");
     helper.WaterCooldown=0;UseHolyWater(helper,Vector3.left);
     require(!Possession.Active&&Ghost.Energy==15&&investigator.EscapeGrace==2,"Aimed nearby holy water expels possession and protects released player");
-    require(Vector3.Distance(GhostPosition,new Vector3(-4,.08f,-3.5f))<.01f&&Possession.Cooldown==ScareRepeatRecovery,"Ghost returns to original position and possession recovers");
-    Possession.Cooldown=0;Ghost.AbilityCooldown=0;Ghost.Power=55;Ghost.Energy=ObjectiveWardCredit;
+    require(Vector3.Distance(GhostPosition,new Vector3(-4,.08f,-3.5f))<.01f&&Possession.Cooldown==PossessionState.Recovery,"Ghost returns to original position and possession recovers");
+    Possession.Cooldown=0;Ghost.AbilityCooldown=0;Ghost.Power=55;Ghost.Energy=60;
     GhostPosition=new Vector3(-4,.08f,-3.5f);SetLocalNetworkPosition(GhostPosition);investigator.EscapeGrace=0;BeginPossession();
     TickPossession(26);require(!Possession.Active&&investigator.Alive,"Hourglass expiry returns the body alive");Menu();
   }

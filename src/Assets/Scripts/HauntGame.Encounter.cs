@@ -248,7 +248,7 @@ namespace Hauntfall
             var target = SealPosition(LastSeal);
             if (!Finale.Rend(dt, ready)) return;
             Ghost.Energy -= 12f; Ghost.Integrity -= 8f;
-            Ghost.AbilityCooldown = DeceptionCost;
+            Ghost.AbilityCooldown = 10f;
             if (Net.InMatch) { Net.Announce("A binding seal was torn apart. Repair it before resuming the chant."); Net.Emit("rend", target, -1); }
             else { Log("Seal shattered. It cost 12 energy and 8 integrity. Rend recovers in 20 seconds."); HouseSoundscape.OneShot(shriek, target + Vector3.up * 0.2f, 0.5f, 14f, 1f); }
         }

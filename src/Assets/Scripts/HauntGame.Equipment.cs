@@ -12,7 +12,7 @@ public sealed partial class HauntGame : MonoBehaviour {
 			else if (Vector3.Distance(old, i.Position) > 0.3f && Time.time >= stepTimes[i]) {
 				if (Vector3.Distance(i.Position, PlayerPosition) < 9f)
 					HouseSoundscape.OneShot(HouseSoundscape.Step(i.Position, Mathf.FloorToInt(Time.time * 3f) + i.PeerId),
-						i.Position + Vector3.up * 0.15f, i.Crouching ? 0.065f : i.Sprinting ? 0.32f : 0.23f, DeceptionCost, 1);
+						i.Position + Vector3.up * 0.15f, i.Crouching ? 0.065f : i.Sprinting ? 0.32f : 0.23f, 10f, 1);
 				stepPositions[i] = i.Position; stepTimes[i] = Time.time + (i.Sprinting ? 0.33f : 0.55f);
 			}
 		}

@@ -40,7 +40,7 @@ namespace Hauntfall
             int validationMask = ~(134217732 | (member.id == Net.GhostId && CanPhaseDoors ? 256 : 0));
             if (valid && Physics.Linecast(member.position + Vector3.up * 0.9f, position + Vector3.up * 0.9f, out RaycastHit wall,
                 validationMask, QueryTriggerInteraction.Ignore) && wall.normal.y < 0.6f) valid = false;
-            if (valid && !Physics.Raycast(position + Vector3.up * 0.4f, Vector3.down, CrouchHeight, ~4, QueryTriggerInteraction.Ignore)) valid = false;
+            if (valid && !Physics.Raycast(position + Vector3.up * 0.4f, Vector3.down, 1.2f, ~4, QueryTriggerInteraction.Ignore)) valid = false;
             if (!valid) { Net.Correct(member.id, member.position); return; }
             member.crouching = crouching;
             member.repairHeld = pose.repairHeld;
@@ -108,7 +108,7 @@ namespace Hauntfall
         public void NetworkEcho(NetMember member)
         {
             if (member.alive || member.echo > 0f) return;
-            member.echo = ObjectiveSeconds; Ghost.Reward(8f, 1f, InteractionKind.Echo);
+            member.echo = 12f; Ghost.Reward(8f, 1f, InteractionKind.Echo);
             Net.Emit("disturb", member.position, -1); Net.Notice(member.id, "Your echo disturbed the house and fed the entity.");
         }
 

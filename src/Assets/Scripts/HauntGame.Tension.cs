@@ -310,7 +310,7 @@ namespace Hauntfall
                 NetMember member = Net.InMatch ? Net.Members.Find(delegate(NetMember m) { return m.id == target.PeerId; }) : null;
                 float yaw = Net.InMatch ? (member != null ? member.yaw : target.Yaw) : (target == LocalActor ? rig.transform.eulerAngles.y : target.Yaw);
                 Vector3 behind = Quaternion.Euler(0, yaw, 0) * Vector3.back;
-                cue.from = target.Position + behind * CrouchSpeed; cue.from.y = House.FloorHeight(target.Position.y) + 0.05f; cue.to = cue.from;
+                cue.from = target.Position + behind * 1.35f; cue.from.y = House.FloorHeight(target.Position.y) + 0.05f; cue.to = cue.from;
                 if (!ScarePath(target.Position, cue.from)) { Log("There is no clear space behind that investigator."); return false; }
                 cue.target = target.PeerId; cue.yaw = yaw;
             }
@@ -349,10 +349,10 @@ namespace Hauntfall
         }
         public bool BeginHeatSeek()
         {
-            if (!CanHeatSeek || Ghost.Safe || Possession.Active || HeatCooldown > 0 || Ghost.Power < 45 || Ghost.Energy < ObjectiveSeconds || Ghost.AbilityCooldown > 0)
+            if (!CanHeatSeek || Ghost.Safe || Possession.Active || HeatCooldown > 0 || Ghost.Power < 45 || Ghost.Energy < 12 || Ghost.AbilityCooldown > 0)
             { Log("Heat sight: Revenant or Banshee, 45 power, 12 energy, and a recovered cooldown. Banshee sees only its marked quarry."); return false; }
             if (Ghost.Profile.Kind == GhostKind.Banshee && (Quarry < 0 || MarkLeft <= 0)) { Log("Mark a quarry with 4 before using Banshee heat sight."); return false; }
-            Ghost.Energy -= ObjectiveSeconds; Ghost.AbilityCooldown = DeceptionCost; HeatLeft = 6; HeatCooldown = 35;
+            Ghost.Energy -= 12; Ghost.AbilityCooldown = 10; HeatLeft = 6; HeatCooldown = 35;
             Log("HEAT SIGHT / Six seconds. Heat reveals direction through walls, but cannot grant chase speed or contact kills through cover.");
             return true;
         }
@@ -362,7 +362,7 @@ namespace Hauntfall
             if (HeatLeft <= 0 || !CanHeatSeek || Ghost.Safe || Possession.Active) return clues.ToArray();
             foreach (Investigator actor in Team)
             {
-                if (!actor.Alive || !House.Inside(actor.Position) || Vector3.Distance(actor.Position, GhostPosition) >= ObjectiveSeconds || (Ghost.Profile.Kind == GhostKind.Banshee && actor.PeerId != Quarry)) continue;
+                if (!actor.Alive || !House.Inside(actor.Position) || Vector3.Distance(actor.Position, GhostPosition) >= 12f || (Ghost.Profile.Kind == GhostKind.Banshee && actor.PeerId != Quarry)) continue;
                 clues.Add(actor.Hiding >= 0 ? House.HidingPlaces[actor.Hiding].Entry : actor.Position);
             }
             return clues.ToArray();

@@ -118,7 +118,7 @@ public sealed partial class HauntGame : MonoBehaviour {
         if(Ghost.HuntLeft>0f){Phase=Phase.Hunt;huntGrace-=dt;foreach(var a in Team)if(CanCatch(a))Kill(a);}
         else if(Phase==Phase.Hunt){Phase=Phase.Investigation;Log("The hunt has ended. The house falls silent.");}
         if(Team.TrueForAll(a=>!a.Alive)) { if(GhostRole||!PlayerDead)Finish(true,"No living investigators remain."); }
-        if(PlayerDead&&Phase!=Phase.Finished){nextEcho-=dt;if(nextEcho<=0){Ghost.Reward(2,.5f,InteractionKind.Echo);nextEcho=DeceptionCost;}}
+        if(PlayerDead&&Phase!=Phase.Finished){nextEcho-=dt;if(nextEcho<=0){Ghost.Reward(2,.5f,InteractionKind.Echo);nextEcho=10;}}
         if(Phase==Phase.Finished) return;
         EncounterVisuals();
         SignalTime=Mathf.Max(0,SignalTime-dt);
