@@ -52,7 +52,7 @@ namespace Hauntfall
     public sealed class GhostState
     {
         public const float HuntThreshold = 80;
-        public GhostProfile Profile; public float Power, Energy = 16, Stamina = 100, Integrity = 100, CompulsionLeft = 120, Age, HuntLeft, ManifestLeft,
+        public GhostProfile Profile; public float Power, Energy = 16, Stamina = 100, Integrity = 100, CompulsionLeft = MatchPacing.CompulsionWindow, Age, HuntLeft, ManifestLeft,
             AbilityCooldown, HuntCooldown, RewardCooldown;
         InteractionKind? previousInteraction; int repeatedInteractions;
         public bool Safe { get { return Age < MatchPacing.SafeSeconds; } }
@@ -109,7 +109,7 @@ namespace Hauntfall
         public bool Fulfill(bool witnessed = false)
         {
             if (Safe || AbilityCooldown > 0 || HuntLeft > 0) return false;
-            CompulsionLeft = 120;
+            CompulsionLeft = MatchPacing.CompulsionWindow;
             if (witnessed) Reward(7, 2, InteractionKind.Device);
             else if (RewardCooldown <= 0) { Energy = Mathf.Min(100, Energy + 7); RewardCooldown = MatchPacing.RewardInterval; }
             AbilityCooldown = 10; return true;
@@ -119,13 +119,13 @@ namespace Hauntfall
         public void FailedRite()
         {
             if (Safe) return;
-            Energy = Mathf.Min(100, Energy + 45); Power = Mathf.Min(120, Power + 20); Integrity = Mathf.Min(100, Integrity + 20);
+            Energy = Mathf.Min(100, Energy + 45); Power = Mathf.Min(MatchPacing.MaxPower, Power + 20); Integrity = Mathf.Min(100, Integrity + 20);
         }
 
         public bool BeginHunt()
         {
             if (!HuntUnlocked || Energy < HuntThreshold || HuntLeft > 0 || HuntCooldown > 0) return false;
-            Energy -= 65; Power = Mathf.Max(0, Power - MatchPacing.HuntPowerCost); HuntLeft = 22; HuntCooldown = 112; return true;
+            Energy -= 65; Power = Mathf.Max(0, Power - MatchPacing.HuntPowerCost); HuntLeft = MatchPacing.HuntDuration; HuntCooldown = 112; return true;
         }
     }
 }

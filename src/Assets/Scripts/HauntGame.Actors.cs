@@ -39,7 +39,7 @@ namespace Hauntfall {
    if(aiAction<=0){aiAction=UnityEngine.Random.Range(12,20);
     if(Ghost.Safe)return; if(HasCompulsionDevice() && Ghost.CompulsionLeft<80){GhostPosition=Devices[CompulsionTool];InteractDevice();}
     else if(Vector3.Distance(Flat(GhostPosition),Flat(PlayerPosition))<6 && !(Ghost.Power>=18&&ScareCooldown<=0&&UnityEngine.Random.value<.30f&&CastScare(UnityEngine.Random.Range(0,6))) && !(Vector3.Distance(GhostPosition,PlayerPosition)<3&&Sees(Team[0],3.5f)&&UnityEngine.Random.value<.2f&&Whisper()) && !(UnityEngine.Random.value<.35f&&TryAISlam())){if(Ghost.CanManifest&&UnityEngine.Random.value<.45f)Manifest();else Disturb();}
-    if(Ghost.HuntUnlocked&&Ghost.Energy>=80&&Ghost.HuntCooldown<=0)BeginHunt();}
+    if(Ghost.HuntUnlocked&&Ghost.Energy>=GhostState.HuntThreshold&&Ghost.HuntCooldown<=0)BeginHunt();}
   }
   Vector3 Navigate(Vector3 from,Vector3 target,float speed,float dt){if(navigator==null)navigator=new HouseNavigator(House);return navigator.Step(from,target,speed,dt,false);}
   void NavigateGhost(Vector3 target,float speed,float dt){GhostPosition=House.ClampPosition((navigator??=new HouseNavigator(House)).Step(GhostPosition,House.ClampPosition(Flat(target),true),speed,dt,CanPhaseDoors),true);}

@@ -8,7 +8,7 @@ namespace Hauntfall
         {
             if (Electrical.fuses == null) return;
             foreach (var fuse in Electrical.fuses)
-                if (fuse.owner == peer) { fuse.owner = -1; RaycastHit hit; fuse.position = Physics.Raycast(point + Vector3.up * 0.35f, Vector3.down, out hit, 1.5f, -134217733, QueryTriggerInteraction.Ignore) ? hit.point + Vector3.up * 0.004f : point; }
+                if (fuse.owner == peer) { fuse.owner = -1; RaycastHit hit; fuse.position = Physics.Raycast(point + Vector3.up * 0.35f, Vector3.down, out hit, 1.5f, ~((1 << 2) | (1 << 27)), QueryTriggerInteraction.Ignore) ? hit.point + Vector3.up * 0.004f : point; }
         }
         public float CircuitLevel(Light light) { int room; return House.CircuitRooms.TryGetValue(light, out room) && !RoomLightOn(room) ? 0f : 1f; }
 
@@ -113,7 +113,7 @@ namespace Hauntfall
             if (sealVisuals != null) foreach (var v in sealVisuals) if (v) Destroy(v);
             if (altarVisual) Destroy(altarVisual); sealVisuals = null;
         }
-        private bool ClearSight(Vector3 from, Vector3 to) { return Mathf.Abs(from.y - to.y) < 1.3f && !Physics.Linecast(from + Vector3.up * 1.4f, to + Vector3.up * 1.4f, -5, QueryTriggerInteraction.Ignore); }
+        private bool ClearSight(Vector3 from, Vector3 to) { return Mathf.Abs(from.y - to.y) < 1.3f && !Physics.Linecast(from + Vector3.up * 1.4f, to + Vector3.up * 1.4f, ~(1 << 2), QueryTriggerInteraction.Ignore); }
         private Vector3 GhostFacing
         {
             get
@@ -267,7 +267,7 @@ namespace Hauntfall
             bool correctSeal = rite == (int)Ghost.Profile.Kind; bool wrong = ready && !correctSeal && Finale.Disrupted <= 0f;
             if (wrong) {
                 Finale.SealWork += dt;
-                if (Finale.SealWork >= 3f) { Finale.Reject(); RitualProgress = 0f; Ghost.FailedRite();
+                if (Finale.SealWork >= FinaleState.SealSeconds) { Finale.Reject(); RitualProgress = 0f; Ghost.FailedRite();
                     if (Net.InMatch) Net.Announce("WRONG RITE / Seals collapsed and the entity gained power."); else Log("WRONG RITE / The entity is empowered. Check your journal."); }
                 return;
             }

@@ -95,7 +95,7 @@ public sealed partial class HauntGame : MonoBehaviour {
 		var eye = actor.Position + Vector3.up * ActorEyeHeight(actor);
 		if (FocusedEquipment(eye, facing) != item) return false;
 		var mask = EquipmentMask(actor.PeerId);
-		if (CarriedCount(mask) >= 3) { NoticeActor(actor, "Hands full / carry three tools. Q drops the selected item."); return false; }
+		if (CarriedCount(mask) >= CarryLimit) { NoticeActor(actor, "Hands full / carry three tools. Q drops the selected item."); return false; }
 		if ((mask & (1 << item.tool)) != 0) { NoticeActor(actor, "You already carry that tool. Q drops it for a teammate."); return false; }
 		if (equipmentActionAt.TryGetValue(actor.PeerId, out var last) && Time.realtimeSinceStartup - last < 0.25) return false;
 		equipmentActionAt[actor.PeerId] = Time.realtimeSinceStartup;

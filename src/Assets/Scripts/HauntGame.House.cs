@@ -74,7 +74,7 @@ namespace Hauntfall
         private void ResetDeception() { DeceptionCooldown = DecoyLeft = 0; if (decoyBody != null) Destroy(decoyBody); decoyBody = null; }
         public bool Deceive()
         {
-            if (Ghost.Safe || Ghost.Power<30 || DeceptionCooldown>0 || Ghost.HuntLeft>0 || Possession.Active) { Log(DeceptionName+": 30 power, 10 energy, no hunt, and a recovered 30s deception cooldown."); return false; }
+            if (Ghost.Safe || Ghost.Power<DeceptionPower || DeceptionCooldown>0 || Ghost.HuntLeft>0 || Possession.Active) { Log(DeceptionName+": 30 power, 10 energy, no hunt, and a recovered 30s deception cooldown."); return false; }
             Vector3 eye = GhostPosition + Vector3.up * 1.4f, direction = GhostFacing, destination = GhostPosition + direction*5;
             if (Physics.Raycast(eye,direction,out RaycastHit hit,5,~((1<<2)|(1<<27)),QueryTriggerInteraction.Ignore)) destination = hit.point - direction*.55f;
             destination.y = GhostPosition.y;
@@ -90,7 +90,7 @@ namespace Hauntfall
             if (Ghost.Profile.Kind == GhostKind.Poltergeist && target == null) { Log("Aim toward loose furniture objects within 5m to create an object storm."); return false; }
             if (Ghost.Profile.Kind == GhostKind.Banshee && (quarry == null || MarkLeft<=0 || Vector3.Distance(quarry.Position,GhostPosition)>9 || Mathf.Abs(quarry.Position.y-GhostPosition.y)>1.3f)) { Log("First mark an exposed quarry with 4. Their lure needs a living, unhidden quarry nearby."); return false; }
             if (!Ghost.Spend(DeceptionCost)) { Log("Deception needs 10 energy and an available ability cooldown."); return false; }
-            DeceptionCooldown = 30;
+            DeceptionCooldown = DeceptionRecovery;
             switch (Ghost.Profile.Kind)
             {
                 case GhostKind.Wraith: DecoyPosition = destination; DecoyLeft = 4; break;

@@ -37,7 +37,7 @@ namespace Hauntfall
             bool valid = Finite(position.x) && Finite(position.y) && Finite(position.z) && Finite(pose.yaw) && Finite(pose.pitch) && House.ValidPosition(position, member.id == Net.GhostId);
             float distance = Vector3.Distance(position, member.position);
             if (valid && distance > member.credit + 0.03f) valid = false;
-            int validationMask = ~(134217732 | (member.id == Net.GhostId && CanPhaseDoors ? 256 : 0));
+            int validationMask = ~((1 << 2) | (1 << 27) | (member.id == Net.GhostId && CanPhaseDoors ? 1 << HouseDoor.Layer : 0));
             if (valid && Physics.Linecast(member.position + Vector3.up * 0.9f, position + Vector3.up * 0.9f, out RaycastHit wall,
                 validationMask, QueryTriggerInteraction.Ignore) && wall.normal.y < 0.6f) valid = false;
             if (valid && !Physics.Raycast(position + Vector3.up * 0.4f, Vector3.down, 1.2f, ~4, QueryTriggerInteraction.Ignore)) valid = false;
@@ -282,7 +282,7 @@ namespace Hauntfall
         public void ApplyNetworkSnapshot(NetSnapshot snapshot)
         {
             // Strictly bound peer data before it can create animators, devices, or evidence rows.
-            if (snapshot == null || snapshot.members == null || snapshot.members.Length > 5
+            if (snapshot == null || snapshot.members == null || snapshot.members.Length > MultiplayerSession.MaxPlayers
                 || snapshot.devices == null || snapshot.devices.Length > 12) throw new System.Exception("Invalid state snapshot");
             if (snapshot.appearance >= 0 && snapshot.appearance < 4)
                 SetGhostAppearance((GhostKind)snapshot.appearance);

@@ -137,8 +137,8 @@ namespace Hauntfall
             Investigator target = null; float best = 4;
             foreach (Investigator actor in Team) if (Sees(actor, 4) && actor.Hiding < 0 && actor.EscapeGrace <= 0 && Vector3.Distance(actor.Position, GhostPosition) < best) { target = actor; best = Vector3.Distance(actor.Position, GhostPosition); }
             if (target == null) { Log("Face an exposed investigator within 4m to possess them."); return; }
-            Ghost.Power -= 35; Ghost.Energy -= 30; Ghost.ManifestLeft = 0; Ghost.AbilityCooldown = 5;
-            Possession.Origin = GhostPosition; Possession.Victim = target.PeerId; Possession.Left = 25;
+            Ghost.Power -= PossessionState.PowerCost; Ghost.Energy -= PossessionState.EnergyCost; Ghost.ManifestLeft = 0; Ghost.AbilityCooldown = 5;
+            Possession.Origin = GhostPosition; Possession.Victim = target.PeerId; Possession.Left = PossessionState.Duration;
             target.Sprinting = false; target.Hiding = -1;
             GhostPosition = target.Position;
             if (Net.InMatch)
@@ -157,7 +157,7 @@ namespace Hauntfall
             if (!Possession.Active && Possession.Victim < 0) return;
             Investigator target = Team.Find(delegate(Investigator a) { return a.PeerId == Possession.Victim; });
             if (target != null) { target.EscapeGrace = 2; target.Sprinting = false; if (target.Body != null) target.Body.SetActive(true); }
-            Possession.Victim = -1; Possession.Left = 0; Possession.Cooldown = 90;
+            Possession.Victim = -1; Possession.Left = 0; Possession.Cooldown = PossessionState.Recovery;
             GhostPosition = House.ClampPosition(Possession.Origin, true);
             Ghost.AbilityCooldown = expelled ? 10 : 5; if (expelled) Ghost.Energy = Mathf.Max(0, Ghost.Energy - 15);
             if (Net.InMatch)
@@ -340,7 +340,7 @@ namespace Hauntfall
             if (!House.Inside(cue.from) || !House.Inside(cue.to)) { Log("Scares stay inside the house."); return false; }
             cue.room = House.RoomAt(cue.from);
             if (!Ghost.Spend(ScareCosts[kind])) { Log("This scare needs " + ScareCosts[kind] + " energy and an available ability cooldown."); return false; }
-            ScareCooldown = 24; ScareRepeats[kind] = 90; LastScare = cue;
+            ScareCooldown = ScareRecovery; ScareRepeats[kind] = ScareRepeatRecovery; LastScare = cue;
             if (Net.InMatch) Net.EmitScare(cue); else PlayScare(cue);
             if (Team.Exists(delegate(Investigator a) { return a.Alive && a.Hiding < 0 && House.Inside(a.Position) && Mathf.Abs(a.Position.y - cue.from.y) < 1.5f && Vector3.Distance(a.Position, cue.from) < 7; }))
                 RewardInteraction(0, 2, InteractionKind.Disturbance);

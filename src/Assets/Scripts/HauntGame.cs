@@ -104,7 +104,7 @@ public sealed partial class HauntGame : MonoBehaviour {
         TickEquipment();
         TickElectrical(dt);
         MatchTime+=dt;
-        if(Phase==Phase.Preparation&&MatchTime>=60){Phase=Phase.Investigation;Log("Safe period ended. Witnessed interactions now build power; variety accelerates growth.");}
+        if(Phase==Phase.Preparation&&MatchTime>=MatchPacing.SafeSeconds){Phase=Phase.Investigation;Log("Safe period ended. Witnessed interactions now build power; variety accelerates growth.");}
         if(GhostRole) GhostPosition=PlayerPosition; else { Team[0].Position=PlayerPosition; Team[0].Yaw=rig.transform.eulerAngles.y; }
         bool roomOccupied=Vector3.Distance(Flat(GhostPosition),House.Rooms[HauntRoom].Center)<4.2f;
         Ghost.Tick(dt,roomOccupied,GhostRole?new Vector2(Input.GetAxisRaw("Horizontal"),Input.GetAxisRaw("Vertical")).sqrMagnitude>.1f:!roomOccupied,HasCompulsionDevice());

@@ -65,7 +65,7 @@ namespace Hauntfall
                 string state = !active ? (i == 2 ? (ritual ? "WAITING FOR NURSERY" : "HOLD C / STUDY IDLE") : i == 1 ? (!c.fieldLive ? "HOLD C / ARRAY IDLE" : "WAITING FOR CAMP") : i == 0 ? (!supporting ? "HOLD C / RELAY IDLE" : "WAITING FOR LIBRARY") : c.upperLive ? "WAITING FOR KITCHEN" : "HOLD C / STUDY IDLE") : "RECORDING";
                 bool candleBurning = i < 2 || g.FlameLit(g.House.AnchorFlames[i - 2]);
                 string instructions = candleBurning ? state : "CANDLE EXTINGUISHED / E TO RELIGHT";
-                labels[i].text = HauntGame.ObjectiveNames[i] + "\n" + (done ? "COMPLETE / +60s WARD" : carrier + "\n" + instructions + " / " + Mathf.FloorToInt((i < 2 ? c.survey : c.binding) / 12f * 100f) + "%");
+                labels[i].text = HauntGame.ObjectiveNames[i] + "\n" + (done ? "COMPLETE / +60s WARD" : carrier + "\n" + instructions + " / " + Mathf.FloorToInt((i < 2 ? c.survey : c.binding) / HauntGame.ObjectiveSeconds * 100f) + "%");
                 labels[i].gameObject.SetActive(true);
                 if (g.ViewCamera != null) labels[i].transform.rotation = g.ViewCamera.transform.rotation;
                 if (lamps[i] != null) lamps[i].material.color = done ? new Color(.2f, .8f, .5f) : active ? new Color(.65f, .8f, .25f) : new Color(.5f, .23f, .07f);

@@ -138,7 +138,7 @@ namespace Hauntfall
             feed.transform.rotation = Quaternion.Euler(game.Net.InMatch
                 ? game.Net.Members.Find(m => m.id == body.PeerId)?.pitch ?? 0 : 0, look, 0);
             feed.Render();
-            float share = Mathf.Clamp01(game.Possession.Left / 25);
+            float share = Mathf.Clamp01(game.Possession.Left / PossessionState.Duration);
             upperSand.localScale = new Vector3(.44f * Mathf.Sqrt(share), Mathf.Max(.005f, .42f * share), .44f * Mathf.Sqrt(share));
             lowerSand.localScale = new Vector3(.44f, Mathf.Max(.005f, .42f * (1 - share)), .44f);
             clock.text = Mathf.CeilToInt(game.Possession.Left) + "s\nUNTIL RETURN";

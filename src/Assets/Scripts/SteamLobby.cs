@@ -104,7 +104,7 @@ namespace Hauntfall
         {
             if (!Available || Busy || net.Active) return;
             Busy = true; pendingAt = Time.realtimeSinceStartup; net.Status = "Creating Steam friends lobby…";
-            created.Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 5));
+            created.Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, MultiplayerSession.MaxPlayers));
         }
         void OnCreated(LobbyCreated_t e, bool failure)
         {
@@ -188,7 +188,7 @@ namespace Hauntfall
         }
         public bool InviteFriend(CSteamID id)
         {
-            if (!Available || !Lobby.IsValid() || net.InMatch || SteamMatchmaking.GetNumLobbyMembers(Lobby) >= 5 || SteamFriends.GetFriendRelationship(id) != EFriendRelationship.k_EFriendRelationshipFriend)
+            if (!Available || !Lobby.IsValid() || net.InMatch || SteamMatchmaking.GetNumLobbyMembers(Lobby) >= MultiplayerSession.MaxPlayers || SteamFriends.GetFriendRelationship(id) != EFriendRelationship.k_EFriendRelationshipFriend)
             {
                 FriendStatus = "Host an open Steam lobby with a free place before inviting.";
                 return false;
@@ -267,7 +267,7 @@ namespace Hauntfall
         {
             if (!Available) return;
             if (!Lobby.IsValid()) { SteamFriends.ClearRichPresence(); return; }
-            bool open = !net.InMatch && SteamMatchmaking.GetLobbyData(Lobby, "phase") != "match" && SteamMatchmaking.GetNumLobbyMembers(Lobby) < 5;
+            bool open = !net.InMatch && SteamMatchmaking.GetLobbyData(Lobby, "phase") != "match" && SteamMatchmaking.GetNumLobbyMembers(Lobby) < MultiplayerSession.MaxPlayers;
             SteamFriends.SetRichPresence("connect", open ? ConnectString : null);
             SteamFriends.SetRichPresence("status", net.InMatch ? "Hauntfall / investigating Ashwood" : "Hauntfall / lobby open");
             SteamFriends.SetRichPresence("steam_player_group", Lobby.ToString());

@@ -94,7 +94,7 @@ namespace Hauntfall
             AudioListener.volume = 0;
             yield return null; yield return null;
             HauntGame g = HauntGame.Instance;
-            g.FeaturedGhost = 1;
+            g.FeaturedGhost = (int)GhostKind.Revenant;
             g.StartMatch(true);
             g.enabled = false; g.Paused = false;
             g.Ghost.Age = 61;
