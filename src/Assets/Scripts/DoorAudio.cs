@@ -23,13 +23,13 @@ namespace Hauntfall
   }
   AudioSource Source(string name,float range,out AudioLowPassFilter filter)
   {
-   var source=new GameObject(name);source.SetActive(false);source.transform.SetParent(transform,false);source.transform.localPosition=Vector3.up*1.1f;
-   var audio=source.AddComponent<AudioSource>();
+   var go=new GameObject(name);go.SetActive(false);go.transform.SetParent(transform,false);go.transform.localPosition=Vector3.up*1.1f;
+   var audio=go.AddComponent<AudioSource>();
    audio.playOnAwake=false;audio.loop=false;audio.spatialBlend=1f;audio.dopplerLevel=0f;
    audio.rolloffMode=AudioRolloffMode.Linear;audio.minDistance=1.2f;audio.maxDistance=range;
    audio.priority=name=="Door impact"?64:110;audio.clip=name=="Door impact"?LatchClip:OpenClip;
-   filter=source.AddComponent<AudioLowPassFilter>();filter.cutoffFrequency=19000f;
-   source.SetActive(true);
+   filter=go.AddComponent<AudioLowPassFilter>();filter.cutoffFrequency=19000f;
+   go.SetActive(true);
    return audio;
   }
   public void Creak(bool open)

@@ -18,11 +18,11 @@ namespace Hauntfall {
    float distance=Vector3.Distance(Flat(PlayerPosition),Flat(GhostPosition));
    bool active=!Ghost.Safe && (SignalTime>0 || Ghost.Visible);
    Evidence shown=Tool==Tool.EMFMeter?Evidence.EMF:Tool==Tool.Thermometer?Evidence.Freezing:Tool==Tool.SpiritBox?Evidence.SpiritVoice:Evidence.Writing;
-   bool profile=Ghost.Profile.Has(shown);
+   bool hasEvidence=Ghost.Profile.Has(shown);
    bool placed=Devices.TryGetValue(Tool,out Vector3 place) && Vector3.Distance(Flat(PlayerPosition),place)<3;
-   bool true_=House.Inside(PlayerPosition) && !Ghost.Safe && profile && (shown==Evidence.Writing ? placed && House.RoomAt(place)==HauntRoom && active : shown==Evidence.Freezing ? cold : (placed||Tool==Tool.EMFMeter)&&distance<5 && active);
-   Reading=Tool==Tool.EMFMeter?(true_?"EMF 5 / ANOMALOUS":distance<5?"EMF 2 / fluctuation":"EMF 1 / baseline"):Tool==Tool.Thermometer?(true_?"-6.4":cold?"8.2":"17.6")+" °C":Tool==Tool.SpiritBox?(true_?"... LET ME IN ...":"Sweeping 87.5–108 MHz"):Tool==Tool.Journal?(true_?"IT KNOWS YOUR NAME":"No writing detected"):"Hold R to perform selected rite";
-   if(Tool!=Tool.RitualKit && true_){scanTime+=dt;if(scanTime>2 && Found.Add(shown)){Log("Evidence confirmed: "+shown+". Recorded in journal.");if(!Net.InMatch)audioSource.PlayOneShot(hum,.23f);}} else scanTime=0;
+   bool genuine=House.Inside(PlayerPosition) && !Ghost.Safe && hasEvidence && (shown==Evidence.Writing ? placed && House.RoomAt(place)==HauntRoom && active : shown==Evidence.Freezing ? cold : (placed||Tool==Tool.EMFMeter)&&distance<5 && active);
+   Reading=Tool==Tool.EMFMeter?(genuine?"EMF 5 / ANOMALOUS":distance<5?"EMF 2 / fluctuation":"EMF 1 / baseline"):Tool==Tool.Thermometer?(genuine?"-6.4":cold?"8.2":"17.6")+" °C":Tool==Tool.SpiritBox?(genuine?"... LET ME IN ...":"Sweeping 87.5–108 MHz"):Tool==Tool.Journal?(genuine?"IT KNOWS YOUR NAME":"No writing detected"):"Hold R to perform selected rite";
+   if(Tool!=Tool.RitualKit && genuine){scanTime+=dt;if(scanTime>2 && Found.Add(shown)){Log("Evidence confirmed: "+shown+". Recorded in journal.");if(!Net.InMatch)audioSource.PlayOneShot(hum,.23f);}} else scanTime=0;
    Hint=Tool==Tool.Journal||Tool==Tool.SpiritBox||Tool==Tool.EMFMeter?"E deploy / relocate device · Remain nearby to read evidence":Tool==Tool.RitualKit?(Investigation.Ready?"Hold R in the haunt room for 18 seconds. Two evidence types required.":"Ward "+Mathf.FloorToInt(Investigation.Progress*100)+"%: confirm two clues, monitor the haunt, and remain inside."):"Negative temperatures confirm freezing evidence. Search each room.";
    TickFinale(dt,Team[0],Tool==Tool.RitualKit&&Input.GetKey(KeyCode.R),SelectedRite);
   }
@@ -113,11 +113,11 @@ namespace Hauntfall {
    if(!Ghost.Spend(3)){Log("A whisper needs 3 energy, a recovered ability cooldown, and no active hunt.");return false;}
    Vector3 listenerRight=target==LocalActor?rig.transform.right:Quaternion.Euler(0,target.Yaw,0)*Vector3.right;
    if(Net.InMatch){NetMember member=Net.Members.Find(n=>n.id==target.PeerId);if(member!=null)listenerRight=Quaternion.Euler(0,member.yaw,0)*Vector3.right;}
-   int earEvidence=Vector3.Dot(listenerRight,GhostPosition-target.Position)<0 ? -1 : 1;
-   if(Net.InMatch) Net.EmitPrivate(target.PeerId,"whisper",earEvidence);
-   else if(!GhostRole && target==LocalActor) HauntingPresence.PlayWhisper(earEvidence);
+   int ear=Vector3.Dot(listenerRight,GhostPosition-target.Position)<0 ? -1 : 1;
+   if(Net.InMatch) Net.EmitPrivate(target.PeerId,"whisper",ear);
+   else if(!GhostRole && target==LocalActor) HauntingPresence.PlayWhisper(ear);
    RewardInteraction(4,1.5f,InteractionKind.Disturbance);
-   Log("A whisper brushed "+target.Name+"'s "+(earEvidence<0?"left":"right")+" ear.");
+   Log("A whisper brushed "+target.Name+"'s "+(ear<0?"left":"right")+" ear.");
    return true;
   }
   public void HearVoice(NetMember speaker,Vector3 point)
@@ -178,10 +178,10 @@ namespace Hauntfall {
     float peak=0;foreach(float sample in pcm)peak=Mathf.Max(peak,Mathf.Abs(sample));
     require(peak>.1f && peak<.7f,"Vocal peak leaves headroom / "+voice);
    }
-   HauntingPresence direction=HauntingPresence.Instance;int played=direction.WhispersPlayed;
-   HauntingPresence.PlayWhisper(-1);require(direction.WhisperSource.panStereo<-.9f && direction.WhisperSource.spatialBlend==0,"Private whisper is routed to left ear");
-   HauntingPresence.PlayWhisper(1);require(direction.WhisperSource.panStereo>.9f && direction.WhispersPlayed==played+2,"Private whisper can route to right ear");
-   direction.WhisperSource.Stop();
+   HauntingPresence presence=HauntingPresence.Instance;int played=presence.WhispersPlayed;
+   HauntingPresence.PlayWhisper(-1);require(presence.WhisperSource.panStereo<-.9f && presence.WhisperSource.spatialBlend==0,"Private whisper is routed to left ear");
+   HauntingPresence.PlayWhisper(1);require(presence.WhisperSource.panStereo>.9f && presence.WhispersPlayed==played+2,"Private whisper can route to right ear");
+   presence.WhisperSource.Stop();
    foreach(Tool tool in Enum.GetValues(typeof(Tool)))
    {
     GameObject model=EquipmentModel.Create(tool);

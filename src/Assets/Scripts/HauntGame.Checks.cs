@@ -104,11 +104,11 @@ namespace Hauntfall { public sealed partial class HauntGame : MonoBehaviour {
     require(SlamDoor(target)&&Ghost.Energy==27&&Mathf.Abs(Ghost.Power-1.1f)<.001f,"Reward recovery prevents repeated slams farming power");
     target.Tick(.2f);target.SetState(true,true,true);Ghost.AbilityCooldown=0;Ghost.Energy=30;Ghost.HuntLeft=10;
     require(SlamDoor(target)&&Ghost.Energy==26,"A hunt can include a door slam at its normal cost");
-    slams=audio.Slams;Vector3 blocked=slammed.Position;slammed.Position=target.Threshold;
+    slams=audio.Slams;Vector3 clearSpot=slammed.Position;slammed.Position=target.Threshold;
     target.Tick(.2f);
     require(target.Slamming&&Mathf.Abs(target.SwingAngle)>30&&audio.Slams==slams,
       "An investigator entering mid-slam pauses closure without an early impact");
-    slammed.Position=blocked;target.Tick(.2f);
+    slammed.Position=clearSpot;target.Tick(.2f);
     require(audio.Slams==slams+1&&!target.Slamming,"Slam completes after the threshold clears");
     creaks=audio.Creaks;target.SetState(true,true,false);Physics.SyncTransforms();target.Tick(2);
     require(audio.Creaks==creaks+1&&target.NavigationOpen,"Ordinary opening plays one creak and remains AI-walkable");

@@ -264,7 +264,7 @@ namespace Hauntfall
         {
             bool ready = Investigation.Ready && Found.Count >= 2 && worker != null && worker.Alive && worker.Hiding < 0 && worker.PeerId != Possession.Victim && OwnsTool(worker.PeerId, Tool.RitualKit) &&
                 holding && !Ghost.Safe && Phase != Phase.Hunt && Vector3.Distance(worker.Position, FinaleTarget) < 1.4f;
-            bool correctSeal = rite == (int)Ghost.Profile.Kind; bool wrong = ready && !correctSeal && Finale.Disrupted <= 0f;
+            bool correctRite = rite == (int)Ghost.Profile.Kind; bool wrong = ready && !correctRite && Finale.Disrupted <= 0f;
             if (wrong) {
                 Finale.SealWork += dt;
                 if (Finale.SealWork >= FinaleState.SealSeconds) { Finale.Reject(); RitualProgress = 0f; Ghost.FailedRite();

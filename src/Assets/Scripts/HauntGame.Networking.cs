@@ -151,8 +151,8 @@ namespace Hauntfall
                 foreach (Investigator actor in Team) if (CanCatch(actor)) NetworkKill(actor);
             }
             if (Team.TrueForAll(item => !item.Alive)) { Finish(true, "The ghost claimed every investigator. Only echoes remain."); return; }
-            bool tapeRoom = Net.Devices.Exists(item => House.Inside(item.position) && House.RoomAt(item.position) == HauntRoom);
-            Investigation.Tick(dT, Found.Count, tapeRoom,
+            bool deviceInHauntRoom = Net.Devices.Exists(item => House.Inside(item.position) && House.RoomAt(item.position) == HauntRoom);
+            Investigation.Tick(dT, Found.Count, deviceInHauntRoom,
                 Team.Exists(item => item.Alive && House.Inside(item.Position) && House.RoomAt(item.Position) == HauntRoom),
                 Phase == Phase.Hunt, Ghost.Safe);
             SignalTime = Mathf.Max(0f, SignalTime - dT);
@@ -199,21 +199,21 @@ namespace Hauntfall
             }
             if (!member.alive) { member.reading = "ECHO / E to disturb"; member.ritual = 0f; return; }
             Tool tool = (Tool)member.tool;
-            bool bedroom = House.Inside(member.position) && House.RoomAt(member.position) == HauntRoom;
+            bool inHauntRoom = House.Inside(member.position) && House.RoomAt(member.position) == HauntRoom;
             Evidence kind = tool == Tool.EMFMeter ? Evidence.EMF : tool == Tool.Thermometer ? Evidence.Freezing : tool == Tool.SpiritBox ? Evidence.SpiritVoice : Evidence.Writing;
-            bool tapeground = Net.Devices.Exists(item => item.tool == member.tool && Vector3.Distance(item.position, member.position) < 3f);
+            bool matchingDeviceNearby = Net.Devices.Exists(item => item.tool == member.tool && Vector3.Distance(item.position, member.position) < 3f);
             float ghostDistance = Vector3.Distance(member.position, GhostPosition);
             bool active = SignalTime > 0f || Ghost.Visible
                 || kind == Evidence.SpiritVoice && RadioVoiceLeft > 0f;
             bool detect = House.Inside(member.position) && !Ghost.Safe && Ghost.Profile.Has(kind)
-                && (kind == Evidence.Writing ? tapeground && bedroom && active
-                    : kind == Evidence.Freezing ? bedroom
-                    : (tapeground || tool == Tool.EMFMeter || kind == Evidence.SpiritVoice && RadioVoiceLeft > 0f) && bedroom && ghostDistance < 5f && active);
+                && (kind == Evidence.Writing ? matchingDeviceNearby && inHauntRoom && active
+                    : kind == Evidence.Freezing ? inHauntRoom
+                    : (matchingDeviceNearby || tool == Tool.EMFMeter || kind == Evidence.SpiritVoice && RadioVoiceLeft > 0f) && inHauntRoom && ghostDistance < 5f && active);
             member.reading = tool == Tool.Journal ? (detect ? "IT KNOWS YOUR NAME" : "No writing detected")
                 : tool == Tool.SpiritBox ? (detect ? "... LET ME IN ..." : "Sweeping 87.5–108 MHz")
-                : tool == Tool.Thermometer ? ((detect ? "-6.4" : bedroom ? "8.2" : "17.6") + " °C")
+                : tool == Tool.Thermometer ? ((detect ? "-6.4" : inHauntRoom ? "8.2" : "17.6") + " °C")
                 : tool == Tool.RitualKit ? (Investigation.Ready ? "Hold R to perform selected rite" : "Ward " + Mathf.FloorToInt(Investigation.Progress * 100f) + "% / monitor the haunt")
-                : detect ? "EMF 5 / ANOMALOUS" : ghostDistance < 5f && bedroom ? "EMF 2 / fluctuation" : "EMF 1 / baseline";
+                : detect ? "EMF 5 / ANOMALOUS" : ghostDistance < 5f && inHauntRoom ? "EMF 2 / fluctuation" : "EMF 1 / baseline";
             if (tool != Tool.RitualKit && detect) { member.scan += dT; if (member.scan >= 2f && Found.Add(kind)) Net.Announce(member.name + " confirmed " + kind + ". Recorded for the team."); }
             else member.scan = 0f;
             if (member.hiding >= 0) member.reading = member.flashlight ? "HIDDEN / Your flashlight is leaking!" : "HIDDEN / Keep quiet; E to leave";

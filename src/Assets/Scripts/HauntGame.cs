@@ -183,8 +183,8 @@ public sealed partial class HauntGame : MonoBehaviour {
         Ghost.ManifestLeft=4;
         if(!Net.InMatch) HouseSoundscape.OneShot(shriek,GhostPosition+Vector3.up,.55f,14,1);
         bool seen=HasWitness(5);
-        bool witnessed=seen&&RewardInteraction(Ghost.Profile.Kind==GhostKind.Banshee?10:6,3,InteractionKind.Manifestation);FrightenFinale();
-        Log(witnessed?"Manifestation witnessed. Spectral power increased.":seen?"Manifestation witnessed. Reward is still recovering.":"Manifested, but no investigator witnessed it.");
+        bool rewarded=seen&&RewardInteraction(Ghost.Profile.Kind==GhostKind.Banshee?10:6,3,InteractionKind.Manifestation);FrightenFinale();
+        Log(rewarded?"Manifestation witnessed. Spectral power increased.":seen?"Manifestation witnessed. Reward is still recovering.":"Manifested, but no investigator witnessed it.");
     }
     void Disturb() {
         if(Ghost.Safe){Log("Observation only until 01:00. All ghost abilities are locked.");return;}

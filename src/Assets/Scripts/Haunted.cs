@@ -84,8 +84,8 @@ namespace Hauntfall
             // manually posed hand to point in the equipment's own direction.
             Quaternion correction=Quaternion.Euler(-10,-12,-6)*Quaternion.Inverse(rig.localRotation);
             Pose(rightUpper,rightLower,RightHand,new Vector3(.46f,-.31f,-.04f),new Vector3(.43f,-.48f,.25f),right-correction*rig.localPosition,correction);
-            bool holdTorch=game.LocalHasTool&&(game.Tool==Tool.Journal||game.Tool==Tool.RitualKit);
-            Vector3 left=holdTorch?new Vector3(.12f,-.36f+bob,.5f):new Vector3(-.24f,-.31f-bob,.43f);
+            bool torchStowed=game.LocalHasTool&&(game.Tool==Tool.Journal||game.Tool==Tool.RitualKit);
+            Vector3 left=torchStowed?new Vector3(.12f,-.36f+bob,.5f):new Vector3(-.24f,-.31f-bob,.43f);
             for(int i=0;i<leftFingers.Count;i++)
             {
                 // Mirror the animation's local rotational delta, not the
@@ -96,7 +96,7 @@ namespace Hauntfall
             }
             Pose(leftUpper,leftLower,LeftHand,new Vector3(-.46f,-.3f,-.04f),new Vector3(-.39f,-.49f,.2f),left,Quaternion.Euler(0,170,-85));
             torch.transform.localPosition=left+new Vector3(.015f,.025f,.045f);torch.transform.localRotation=Quaternion.Euler(-4,3,0);
-            game.LocalFlashlight.transform.localPosition=holdTorch?new Vector3(.18f,-.15f,.05f):torch.transform.localPosition+Vector3.forward*.12f;
+            game.LocalFlashlight.transform.localPosition=torchStowed?new Vector3(.18f,-.15f,.05f):torch.transform.localPosition+Vector3.forward*.12f;
         }
     }
     [CreateAssetMenu(menuName="Hauntfall/Imported ghost character")]

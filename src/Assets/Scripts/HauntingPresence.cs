@@ -53,12 +53,12 @@ public sealed class HauntingPresence : MonoBehaviour {
 			if (!game.Playing) WhisperSource.Stop();
 			return;
 		}
-		var net = game.Net.LocalMember;
+		var localMember = game.Net.LocalMember;
 		bool remoteHost = game.Net.InMatch && !game.Net.IsHost;
 		// The host evaluates breath itself; guests use the replicated flags
 		// authored by the host.
 		bool visible = !game.GhostRole && !game.PlayerDead && !game.LocalPossessed &&
-		               (remoteHost ? net != null && net.breath :
+		               (remoteHost ? localMember != null && localMember.breath :
 		                game.BreathAt(game.PlayerPosition, true, game.LocalActor?.PeerId ?? 0));
 		if (localBreath == null) {
 			var plumeObject = new GameObject("Your visible breath");
@@ -73,17 +73,17 @@ public sealed class HauntingPresence : MonoBehaviour {
 		localBreath.Tick(game.MatchTime, 0);
 		// The host computes interference locally; guests use the host-authored value.
 		float playerInterference = game.GhostRole || game.PlayerDead || game.LocalPossessed ? 0 :
-			(remoteHost ? net != null ? net.interference : 0f :
+			(remoteHost ? localMember != null ? localMember.interference : 0f :
 			 game.InterferenceAt(game.PlayerPosition, true, game.LocalActor?.PeerId ?? 0));
 		flickerClock = game.MatchTime;
 		game.LocalFlashlight.intensity = 3f * Flicker(playerInterference, flickerClock, 7f) * Mathf.Lerp(.55f, 1f,
 			ScarePresentation.LightMultiplier(game.PlayerPosition));
 		// Select a different PerlinNoise grid per lamp so lights neither oscillate in
 		// unison nor advance a shared random stream every frame.
-		float[] sharedLights = remoteHost ? game.NetworkLightInterference : game.PresenceLightLevels();
+		float[] lightInterference = remoteHost ? game.NetworkLightInterference : game.PresenceLightLevels();
 		for (int i = 0; i < game.House.Lights.Count; i++)
 			game.House.Lights[i].intensity = game.House.LightLevels[i] * game.CircuitLevel(game.House.Lights[i]) *
-				Flicker(sharedLights != null && i < sharedLights.Length ? sharedLights[i] : 0f,
+				Flicker(lightInterference != null && i < lightInterference.Length ? lightInterference[i] : 0f,
 					flickerClock, i + 19) *
 				ScarePresentation.LightMultiplier(game.House.Lights[i].transform.position - Vector3.up * 1.5f);
 		foreach (var investigator in game.Team) {

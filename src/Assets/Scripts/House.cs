@@ -341,10 +341,10 @@ namespace Hauntfall
         }
         GameObject PlaceWall(string id, Room room, float z, float width, float depth, float height)
         {
-            GameObject plinth = EnvironmentArt.Place(id, room.Center + new Vector3(0, .02f, z), room.Center.x < 0 ? 90 : -90, width, depth, height);
-            Bounds b = EnvironmentArt.Bounds(plinth);
-            plinth.transform.position += Vector3.right * (room.Center.x < 0 ? -9.5f - b.min.x : 9.5f - b.max.x);
-            return plinth;
+            GameObject piece = EnvironmentArt.Place(id, room.Center + new Vector3(0, .02f, z), room.Center.x < 0 ? 90 : -90, width, depth, height);
+            Bounds b = EnvironmentArt.Bounds(piece);
+            piece.transform.position += Vector3.right * (room.Center.x < 0 ? -9.5f - b.min.x : 9.5f - b.max.x);
+            return piece;
         }
         public static bool Inside(Vector3 p) { return p.x > -9.9f && p.x < 9.9f && p.z > -9.9f && p.z < 9.9f; }
         public string Location(Vector3 p)

@@ -117,12 +117,12 @@ public sealed class HouseNavigator {
 			}
 			target = end;
 		}
-		int start = Nearest(from), end2 = Nearest(target);
-		if (start < 0 || end2 < 0) return from;
-		var route = Find(start, end2);
-		Diagnostic = $"start {Point(start)} end {Point(end2)} path {route.Count}";
+		int start = Nearest(from), goal = Nearest(target);
+		if (start < 0 || goal < 0) return from;
+		var route = Find(start, goal);
+		Diagnostic = $"start {Point(start)} end {Point(goal)} path {route.Count}";
 		if (route.Count == 0) return from;
-		Vector3 next = route.Count > 1 ? Point(route[1]) : Point(end2);
+		Vector3 next = route.Count > 1 ? Point(route[1]) : Point(goal);
 		if (route.Count > 1) {
 			Vector3 lane = next - Point(start), offset = from - Point(start);
 			// A corner node is necessary for connectivity, but turning toward it directly looks
@@ -131,15 +131,15 @@ public sealed class HouseNavigator {
 			if ((offset - Vector3.Project(offset, lane)).sqrMagnitude > .0064f) next = Point(start);
 		}
 		if (Vector3.Distance(from, target) < .6f) next = target;
-		Vector3 gait = next - from; float step2 = Mathf.Min(speed * dt, gait.magnitude);
-		if (step2 < .001f) return from;
-		if (Physics.CapsuleCast(from + Vector3.up * .3f, from + Vector3.up * 1.5f, .23f, gait.normalized, out RaycastHit hit,
-				step2, ~(1 << 27 | 1 << 2 | (phaseDoors ? 1 << HouseDoor.Layer : 0)), QueryTriggerInteraction.Ignore)) {
+		Vector3 toNext = next - from; float stride = Mathf.Min(speed * dt, toNext.magnitude);
+		if (stride < .001f) return from;
+		if (Physics.CapsuleCast(from + Vector3.up * .3f, from + Vector3.up * 1.5f, .23f, toNext.normalized, out RaycastHit hit,
+				stride, ~(1 << 27 | 1 << 2 | (phaseDoors ? 1 << HouseDoor.Layer : 0)), QueryTriggerInteraction.Ignore)) {
 			Diagnostic += " blocked " + hit.collider.name;
 			HouseDoor door = hit.collider.GetComponentInParent<HouseDoor>(); if (door != null) door.OpenForAI(from);
 			return from;
 		}
-		return Vector3.MoveTowards(from, next, step2);
+		return Vector3.MoveTowards(from, next, stride);
 	}
 }
 }

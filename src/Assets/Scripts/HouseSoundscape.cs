@@ -36,10 +36,10 @@ namespace Hauntfall
         }
         public static void OneShot(AudioClip clip, Vector3 position, float volume = 0.35f, float range = 14f, float pitch = 1f)
         {
-            var house = Instance; var game = HauntGame.Instance; if (house == null || clip == null || game == null || Vector3.Distance(game.PlayerPosition, position) > range) return;
-            int index = house.cursor++ % house.voices.Length; var voice = house.voices[index]; voice.Stop(); voice.transform.position = position; voice.clip = clip; voice.maxDistance = range; voice.pitch = pitch; voice.volume = volume;
+            var soundscape = Instance; var game = HauntGame.Instance; if (soundscape == null || clip == null || game == null || Vector3.Distance(game.PlayerPosition, position) > range) return;
+            int index = soundscape.cursor++ % soundscape.voices.Length; var voice = soundscape.voices[index]; voice.Stop(); voice.transform.position = position; voice.clip = clip; voice.maxDistance = range; voice.pitch = pitch; voice.volume = volume;
             Vector3 direction = game.PlayerPosition + Vector3.up * 1.5f - position; bool blocked = direction.magnitude > 0.6f && Physics.Linecast(position + direction.normalized * 0.25f, position + direction, ~(1 << 2), QueryTriggerInteraction.Ignore);
-            house.filters[index].cutoffFrequency = blocked ? 1700 : 14000; voice.volume *= blocked ? 0.45f : 1f;
+            soundscape.filters[index].cutoffFrequency = blocked ? 1700 : 14000; voice.volume *= blocked ? 0.45f : 1f;
             voice.Play();
         }
         public void TickMix(float dt)

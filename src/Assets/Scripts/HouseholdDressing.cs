@@ -256,13 +256,13 @@ namespace Hauntfall
                 BuildSwitch(house, i);
             }
             BuildPanel(house);
-            var panelParts = new Vector3[] { house.TableSurfaces[1] + new Vector3(.45f,.004f,.3f),
+            var spareFuseSpots = new Vector3[] { house.TableSurfaces[1] + new Vector3(.45f,.004f,.3f),
                                               house.TableSurfaces[2] + new Vector3(-.42f,.004f,-.28f),
                                               house.TableSurfaces[7] + new Vector3(.2f,.004f,.26f) };
-            for (int i = 0; i < panelParts.Length; i++)
+            for (int i = 0; i < spareFuseSpots.Length; i++)
             {
-                var spare = Fuse(house, panelParts[i], "Spare porcelain fuse / " + i);
-                house.FuseOrigins.Add(panelParts[i]); house.FuseViews.Add(spare);
+                var spare = Fuse(house, spareFuseSpots[i], "Spare porcelain fuse / " + i);
+                house.FuseOrigins.Add(spareFuseSpots[i]); house.FuseViews.Add(spare);
                 HouseInteractable.Add(spare, HouseUse.Fuse, i, new Vector3(0, .025f, 0), new Vector3(.13f,.1f,.13f));
             }
         }

@@ -7,7 +7,7 @@ namespace Hauntfall
         static readonly int Speed = Animator.StringToHash("Speed");
         public Animator Animator { get; private set; }
         readonly CrouchPose crouchPose = new CrouchPose();
-        Transform checkFoot;
+        Transform leftFoot;
         public GameObject Instrument;
         public Light Beam;
         public bool Flashlight = true;
@@ -33,7 +33,7 @@ namespace Hauntfall
             crouchPose.Initialize(visual);
             head = InvestigatorModel.Find(visual, "Bip01 Head");
             last = transform.position;
-            checkFoot = InvestigatorModel.Find(visual, "Bip01 L Foot");
+            leftFoot = InvestigatorModel.Find(visual, "Bip01 L Foot");
             holdLayer = animator.GetLayerIndex("Equipment hold");
         }
 
@@ -57,10 +57,10 @@ namespace Hauntfall
             if (!NetworkFacing && speed > .15f && velocity.sqrMagnitude > .000001f)
                 transform.rotation = Quaternion.Slerp(transform.rotation,
                     Quaternion.LookRotation(velocity), 1 - Mathf.Exp(-dt * 9));
-            var localVelocity = Quaternion.identity;
+            var modelFacing = Quaternion.identity;
             if (NetworkFacing && speed > .15f && velocity.sqrMagnitude > .000001f)
-                localVelocity = Quaternion.LookRotation(transform.InverseTransformDirection(velocity));
-            model.localRotation = Quaternion.Slerp(model.localRotation, localVelocity,
+                modelFacing = Quaternion.LookRotation(transform.InverseTransformDirection(velocity));
+            model.localRotation = Quaternion.Slerp(model.localRotation, modelFacing,
                 1 - Mathf.Exp(-dt * 10));
             crouchPose.Apply(Crouching, transform, dt);
             if (head != null)
@@ -73,7 +73,7 @@ namespace Hauntfall
                     * head.rotation;
             }
             VisualHeadHeight = head != null ? head.position.y : 0;
-            VisualFootHeight = checkFoot != null ? checkFoot.position.y : 0;
+            VisualFootHeight = leftFoot != null ? leftFoot.position.y : 0;
             if (Instrument != null)
             {
                 Instrument.transform.parent.gameObject.SetActive(!Echo && HasTool);

@@ -31,9 +31,9 @@ namespace Hauntfall {
 		}
 		bool Use(HouseInteractable item, Vector3 feet) {
 			Place(feet);
-			float drop = item.Kind == HouseUse.Fuse ? 0.040f : item.Kind == HouseUse.Candle ? -0.040f : 0f;
+			float lift = item.Kind == HouseUse.Fuse ? 0.040f : item.Kind == HouseUse.Candle ? -0.040f : 0f;
 			Vector3 from = feet + Vector3.up * HauntGame.ActorEyeHeight(g.Team[0]);
-			Vector3 aim = ((item.transform.position + Vector3.up * drop) - from).normalized;
+			Vector3 aim = ((item.transform.position + Vector3.up * lift) - from).normalized;
 			return g.UseHouse(g.Team[0].PeerId, item, aim);
 		}
 		IEnumerator Start() {

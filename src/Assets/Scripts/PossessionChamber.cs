@@ -28,8 +28,8 @@ namespace Hauntfall
             for (int y = 0; y < profile.Length; y++)
                 for (int a = 0; a <= 32; a++)
                 {
-                    int i = y * 33 + a; float z = a * Mathf.PI * 2 / 32;
-                    v[i] = new Vector3(Mathf.Cos(z) * profile[y].x, profile[y].y, Mathf.Sin(z) * profile[y].x);
+                    int i = y * 33 + a; float angle = a * Mathf.PI * 2 / 32;
+                    v[i] = new Vector3(Mathf.Cos(angle) * profile[y].x, profile[y].y, Mathf.Sin(angle) * profile[y].x);
                     if (y < profile.Length - 1 && a < 32)
                     {
                         int n = i + 33;

@@ -17,7 +17,7 @@ namespace Hauntfall
         static readonly float[] knockBeats = { .15f, 1.15f, 1.42f, 2.8f, 3.1f };
         readonly List<Material> surfaces = new List<Material>();
         readonly AudioSource[] voices = new AudioSource[2];
-        ScareCue cue; GameObject body; float age; int sound; bool cleared, paused; int voice;
+        ScareCue cue; GameObject body; float age; int sound; bool cleared, paused; int nextVoice;
         public float Age { get { return age; } }
         public ScareCue Cue { get { return cue; } }
         public static int ActiveCount { get { return active.Count; } }
@@ -63,7 +63,7 @@ namespace Hauntfall
 
         void Sound(AudioClip clip, Vector3 point, float volume, float range = 14, float pitch = 1)
         {
-            if (clip == null) return; int slot = voice++ % voices.Length; AudioSource source = voices[slot];
+            if (clip == null) return; int slot = nextVoice++ % voices.Length; AudioSource source = voices[slot];
             if (source == null) { GameObject voice = new GameObject("Encounter positional sound"); voice.transform.SetParent(transform, false); source = voice.AddComponent<AudioSource>(); source.playOnAwake = false; source.spatialBlend = 1; source.minDistance = 1; source.dopplerLevel = 0; source.rolloffMode = AudioRolloffMode.Linear; source.priority = 65; voice.AddComponent<AudioLowPassFilter>(); voices[slot] = source; }
             source.Stop(); source.transform.position = point; source.clip = clip; source.pitch = pitch; source.maxDistance = range;
             bool occluded = HuntAudio.Occluded(point, HauntGame.Instance.PlayerPosition + Vector3.up * 1.5f);

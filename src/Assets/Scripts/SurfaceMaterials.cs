@@ -179,9 +179,9 @@ namespace Hauntfall
             HuntAudio audio=HuntAudio.Instance;audio.enabled=false;g.Paused=false;
             g.Ghost.HuntLeft=0;audio.Tick(.1f);
             g.Phase=Phase.Hunt;g.Ghost.HuntLeft=22;g.GhostPosition=new Vector3(-4,.05f,-3);
-            int brooms=audio.WarningCues;int vocals=audio.PursuitCues;
+            int warnings=audio.WarningCues;int vocals=audio.PursuitCues;
             for(int i=0;i<20;i++)audio.Tick(.2f);
-            Need(audio.WarningCues==brooms+3&&audio.PursuitCues==vocals,"Warning has three distinct positional beats before pursuit");
+            Need(audio.WarningCues==warnings+3&&audio.PursuitCues==vocals,"Warning has three distinct positional beats before pursuit");
             g.Ghost.HuntLeft=17;audio.Tick(.1f);audio.Tick(.1f);
             Need(audio.PursuitCues==vocals+1&&audio.Voice.spatialBlend==1&&audio.Voice.transform.position==g.GhostPosition+Vector3.up*1.45f,"Pursuit vocal occurs once and follows the entity in 3D");
             int feet=audio.Footsteps;

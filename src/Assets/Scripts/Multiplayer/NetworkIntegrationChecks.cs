@@ -114,9 +114,9 @@ namespace Hauntfall
                 // closed door with synced colliders before the action arrives.
                 game.House.Doors[0].SetState(false, false, true);
                 Physics.SyncTransforms();
-                NetMember door = net.Members.Find(m => m.id != net.LocalId && m.id != net.GhostId);
-                door.position = new Vector3(-5, .08f, -11.4f); door.yaw = door.pitch = 0;
-                net.Correct(door.id, door.position); game.MatchTime = 1000;
+                NetMember doorOperator = net.Members.Find(m => m.id != net.LocalId && m.id != net.GhostId);
+                doorOperator.position = new Vector3(-5, .08f, -11.4f); doorOperator.yaw = doorOperator.pitch = 0;
+                net.Correct(doorOperator.id, doorOperator.position); game.MatchTime = 1000;
                 yield return Wait(() => game.House.Doors[0].IsOpen, 5, "Remote investigator opens a door with a validated action packet");
 
                 // Deterministic supernatural ability acceptance: an observer's
@@ -194,8 +194,8 @@ namespace Hauntfall
                 // Relative movement must be accepted while the wider group
                 // is awaiting their input.
                 Vector3 before = game.PlayerPosition;
-                float moving = Time.realtimeSinceStartup + 1;
-                while (Time.realtimeSinceStartup < moving) { game.MoveForDevelopment(new Vector3(0, -2, .8f) * Time.deltaTime); yield return null; }
+                float moveUntil = Time.realtimeSinceStartup + 1;
+                while (Time.realtimeSinceStartup < moveUntil) { game.MoveForDevelopment(new Vector3(0, -2, .8f) * Time.deltaTime); yield return null; }
                 yield return new WaitForSecondsRealtime(.4f);
                 Need(net.LocalMember.position.z > before.z + .3f, "Server acknowledges client movement");
                 yield return Wait(() => game.MatchTime >= 61 && game.Phase != Phase.Hunt, 10, "Host supplies mature resource state");
