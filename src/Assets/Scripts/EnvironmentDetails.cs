@@ -28,12 +28,11 @@ namespace Hauntfall
             Material glass = new Material(Resources.Load<Shader>("PracticalGlass"));
             glass.name = "Warm opaline glass";
             glass.color = new Color(.61f, .50f, .33f);
-            Material warmGlass = glass;
-            warmGlass.SetColor("_EmissionColor", new Color(.50f, .32f, .15f));
-            warmGlass.SetFloat("_Glossiness", .48f);
+            glass.SetColor("_EmissionColor", new Color(.50f, .32f, .15f));
+            glass.SetFloat("_Glossiness", .48f);
             GameObject bowl = Shape("Opaline pendant bowl", PrimitiveType.Sphere,
                 c + Vector3.up * 2.94f, new Vector3(.52f, .24f, .52f),
-                warmGlass);
+                glass);
             stem.GetComponent<Renderer>().shadowCastingMode =
                 UnityEngine.Rendering.ShadowCastingMode.Off;
             bowl.GetComponent<Renderer>().shadowCastingMode =
@@ -49,12 +48,12 @@ namespace Hauntfall
         {
             Material paint = new Material(house.Wood);
             paint.name = "Faded painted wainscot";
-            Material deepPaint = paint; deepPaint.color = new Color(.56f,.65f,.57f);
+            paint.color = new Color(.56f,.65f,.57f);
 
             Material fabric = new Material(EnvironmentArt.Library.Fabric);
             fabric.name = "Heavy faded drapery"; fabric.color = new Color(.44f,.39f,.29f);
-            Material worn = fabric; worn.SetFloat("_WorldSize", .8f);
-            worn.SetFloat("_Cull", 0f);
+            fabric.SetFloat("_WorldSize", .8f);
+            fabric.SetFloat("_Cull", 0f);
 
             for (int storey = 0; storey < 2; storey++)
                 for (int wall = 0; wall < 4; wall++)
@@ -66,7 +65,7 @@ namespace Hauntfall
                     {
                         float u = -9 + panel * 2f;
                         if (storey == 0 && wall == 0 && u > -7 && u < -3) continue;
-                        Detail(root, "Recessed wainscot", new Vector3(u, .53f, -9.81f), new Vector3(1.92f,1.02f,.06f), deepPaint);
+                        Detail(root, "Recessed wainscot", new Vector3(u, .53f, -9.81f), new Vector3(1.92f,1.02f,.06f), paint);
                         foreach (float side in new[] { -1f, 1f })
                         {
                             Detail(root, "Panel edge molding", new Vector3(u + side * .84f, .53f, -9.73f), new Vector3(.035f,.76f,.055f), house.Wood);
@@ -92,7 +91,7 @@ namespace Hauntfall
             foreach (Room r in house.Rooms)
             {
                 Vector3 c = r.Center;
-                if (r.Name != "PARLOR") Window(c, worn, house);
+                if (r.Name != "PARLOR") Window(c, fabric, house);
                 float facing = c.x < 0f ? -9.74f : 9.74f;
                 GameObject frame = EnvironmentArt.Place("fancy_picture_frame_01",
                     new Vector3(facing, c.y + 1.72f, c.z - 1f),

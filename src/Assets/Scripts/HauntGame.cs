@@ -143,7 +143,7 @@ public sealed partial class HauntGame : MonoBehaviour {
         float speed=localCrouching?CrouchSpeed:GhostRole? GhostMoveSpeed:PlayerDead?4.5f:sprint?4.3f:2.8f;
         vertical=motor.isGrounded?-2:vertical-18*dt;
         motor.Move((wish*speed+Vector3.up*vertical)*dt);
-        Vector3 p=rig.transform.position; p=House.ClampPosition(p,GhostRole); rig.transform.position=p;
+        rig.transform.position=House.ClampPosition(rig.transform.position,GhostRole);
     }
     static Vector3 Flat(Vector3 p){p.y=House.FloorHeight(p.y);return p;}
     static Vector3 Horizontal(Vector3 p){p.y=0;return p;}

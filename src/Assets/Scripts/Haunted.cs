@@ -197,7 +197,7 @@ namespace Hauntfall
         Vector3 position;int step;float next;
         public static void Steps(Vector3 point)
         {
-            GameObject owner=new GameObject("False spectral footsteps");var sound=owner.AddComponent<DeceptionAudio>();sound.position=point;sound.next=Time.time;
+            var sound=new GameObject("False spectral footsteps").AddComponent<DeceptionAudio>();sound.position=point;sound.next=Time.time;
         }
         public static void Call(Vector3 point){HouseSoundscape.OneShot(HouseSoundscape.Clip("Manifest"),point+Vector3.up*1.45f,.25f,12,.97f);}
         void Update()

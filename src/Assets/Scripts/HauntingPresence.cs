@@ -95,7 +95,6 @@ public sealed class HauntingPresence : MonoBehaviour {
 				 game.BreathAt(investigator.Position, investigator.Alive, investigator.PeerId));
 			BreathPlume b;
 			if (!remote.TryGetValue(investigator.PeerId, out b) || b == null) {
-				var head = InvestigatorModel.Find(investigator.Body.transform, "Bip01 Head") ?? investigator.Body.transform;
 				var go = new GameObject("Investigator breath");
 				go.transform.SetParent(investigator.Body.transform, false);
 				b = go.AddComponent<BreathPlume>();

@@ -350,8 +350,7 @@ namespace Hauntfall
         public string Location(Vector3 p)
         {
             if (!Inside(p)) return p.z < -11f ? "FIELD CAMP" : "FRONT PORCH";
-            int room = RoomAt(p);
-            return Rooms[room].Name;
+            return Rooms[RoomAt(p)].Name;
         }
         public static bool ValidPosition(Vector3 p, bool ghost)
         {

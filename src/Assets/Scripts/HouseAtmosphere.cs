@@ -10,7 +10,7 @@ public sealed class HouseAtmosphere : MonoBehaviour {
 		};
 		for (int i = 0; i < 3; i++) {
 			GameObject area = new GameObject("Drifting ground mist / " + i);
-			Transform tr = area.transform; tr.position = i == 0 ? new Vector3(-3, .12f, -14.8f)
+			area.transform.position = i == 0 ? new Vector3(-3, .12f, -14.8f)
 				: i == 1 ? new Vector3(-12, .12f, -6) : new Vector3(12, .12f, -6);
 			ParticleSystem p = area.AddComponent<ParticleSystem>();
 			ParticleSystem.MainModule m = p.main;

@@ -87,7 +87,7 @@ public sealed class NetTransport : IGameTransport, IDisposable {
 
     public void Connect(string address, int port) {
         new Thread(() => { try { connecting=new TcpClient(); var pending=connecting.ConnectAsync(address,port); if (!pending.Wait(5000)) throw new IOException("Connection timed out. Check address, port and LAN/VPN access."); pending.GetAwaiter().GetResult(); Attach(1, connecting); }
-        catch (Exception e) { TcpClient failed=connecting; try { failed?.Close(); } catch {} Push(1,"error",e.GetBaseException().Message); } }) { IsBackground=true, Name="Hauntfall connect" }.Start();
+        catch (Exception e) { try { connecting?.Close(); } catch {} Push(1,"error",e.GetBaseException().Message); } }) { IsBackground=true, Name="Hauntfall connect" }.Start();
     }
 
     public bool Poll(out Event item) {
