@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Hauntfall
 {
-    // Equipment and presence review harness for 0.16. It steps through the
+    // Equipment and presence review harness. It steps through the
     // tools and ghost positions with a fixed setup and can capture each shot.
     public sealed class AtmospherePreview : MonoBehaviour
     {

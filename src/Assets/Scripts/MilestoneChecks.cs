@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Hauntfall
 {
-    /// <summary>Deterministic executable assertions for the equipment milestone.</summary>
+    /// <summary>Deterministic executable assertions for equipment, deception and ghost senses.</summary>
     public sealed class MilestoneChecks : MonoBehaviour
     {
         int count;
